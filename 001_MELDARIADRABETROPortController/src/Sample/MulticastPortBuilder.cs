@@ -1,0 +1,51 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using MELDARIA.DRABETRO.PortController.SockPort;
+
+namespace MELDARIA.DRABETRO.PortController.Sample
+{
+    public class MulticastPortBuilder : UdpPortBuilder
+    {
+        public MulticastPortBuilder()
+        {
+            _portDriver = null;
+            _portController = null;
+            _portProtocol = null;
+        }
+
+        /// <summary>
+        /// Same as the UDP builder but with the multicast port type; the address is the group, and
+        /// the port number is used both locally and for the group endpoint. A bad address gives
+        /// null.
+        /// </summary>
+        public PortController CreatePort(int portNumber, string strMultiCastAddress, PortController portController, PortProtocol portProtocol)
+        {
+            if (portNumber <= 0)
+            {
+                return null;
+            }
+
+            try
+            {
+                var builder = new SocketPortConfig();
+                builder.PortType = SocketPortConfig.SocketPortType.SocketPort_MULTICAST;
+                builder.ServerPortNumber = portNumber;
+                builder.ClientEndPoint.Address = IPAddress.Parse(strMultiCastAddress);
+                builder.ClientEndPoint.Port = builder.ServerPortNumber;
+
+                if (portController == null)
+                {
+                    portController = new PortController();
+                }
+                CreatePort(builder, portController, portProtocol);
+            }
+            catch (System.Exception)
+            {
+                _portController = null;
+            }
+
+            return _portController;
+        }
+    }
+}

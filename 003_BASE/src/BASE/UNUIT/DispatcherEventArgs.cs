@@ -1,0 +1,7 @@
+namespace BASE.UNUIT
+{
+	/// <summary>
+	/// Handler signature for events carrying DispatcherEventArgs.
+	/// </summary>
+	public delegate void DispatcherEventHandler(object sender, DispatcherEventArgs eventArgs);
+}
