@@ -17,6 +17,7 @@ namespace MELDARIA.DRABETRO.PortController
         /// </summary>
         bool AttachGetNewClientID(Func<TCPAsyncClient, int> funcGetNewClientID);
 
+        bool isOpen { get; }
         bool IsOpen();
         bool IsServer();
         /// <summary>

@@ -11,7 +11,9 @@ namespace MELDARIA.DRABETRO.PortController
         bool AttachProcessReceiveMessage(Action<IPortProtocol, byte[]> dlgReceiveMessage);
         bool AttachProcessChangeStatus(Action<IPortProtocol, int> dlgProcessProcessChangeStatus);
 
+        bool SetSendMessage(byte[] tRecvData);
         bool OnReceive(byte[] tRcvData);
+        bool OnPortStatusChange(int nStatus);
         /// <summary>
         /// Called when a timer set for this protocol fires, with that timer's ID.
         /// </summary>

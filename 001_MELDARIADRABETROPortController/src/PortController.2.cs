@@ -8,19 +8,6 @@ using MELDARIA.DRABETRO.PortController.SockPort;
 namespace MELDARIA.DRABETRO.PortController
 {
     /// <summary>
-    /// Driverインターフェース定義
-    /// </summary>
-    public interface IPortDriver
-    {
-        bool isOpen { get; }
-        bool OpenPort();
-        bool ClosePort();
-        bool SendData(byte bData);
-        bool SendMessage(byte[] tMessage);
-        bool SetControl(int nEventCode, int bStatus);
-    }
-
-    /// <summary>
     /// PortController用Driver共通部モジュール
     /// </summary>
     public class PortDriver : IPortDriver
@@ -414,22 +401,6 @@ namespace MELDARIA.DRABETRO.PortController
             }
             return nPortSciStatus;
         }
-    }
-
-    //
-    /// <summary>
-    /// プロトコルインターフェース定義
-    /// </summary>
-    public interface IPortProtocol
-    {
-        // 送信可能判定(基本的に受信処理後にTRUE返すことで次の手順となる)
-        bool SetSendMessage(byte[] tRecvData);
-        // ドライバからの受信プロセス
-        bool OnReceive(byte[] tRcvData);
-        // ドライバからのPortOpen状態プロセス
-        bool OnPortStatusChange(int nStatus);
-        // タイマー処理発行
-        bool OnTimer(int nTimerID);
     }
 
     /// <summary>

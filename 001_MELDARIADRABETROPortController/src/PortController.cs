@@ -22,6 +22,14 @@ namespace MELDARIA.DRABETRO.PortController
             PORT_DIRECT_SEND,
             PORT_DIRECT_MAX
         }
+
+        /// <summary>
+        /// ClientID of a PortController that has not been given one yet.
+        /// </summary>
+        public enum PortControllerId
+        {
+            ID_DEFAULT = -1
+        }
         
         #region Member Variable
 
@@ -190,13 +198,13 @@ namespace MELDARIA.DRABETRO.PortController
             {
                 switch (nStatus)
                 {
-                    // When a server goes back to OPEN, all of its clients are closed first.
-                    case IPortDriver.PORT_STATUS_OPEN:
+                    // When a server closes (Close), all of its clients are closed first.
+                    case PortStatusCode.c_PortStatus_Close:
                         this.CloseClient();
                         break;
-                    case IPortDriver.PORT_STATUS_ACCEPT:
+                    case PortStatusCode.c_PortStatus_Wait:
                         break;
-                    case IPortDriver.PORT_STATUS_CONNECT:
+                    case PortStatusCode.c_PortStatus_Connect:
                         break;
                     default:
                         // Any status not listed keeps the current status, so no change is
@@ -225,7 +233,7 @@ namespace MELDARIA.DRABETRO.PortController
                 if (this._portDriverStatus != nStatus)
                 {
                     this._portDriverStatus = nStatus;
-                    if (nStatus == IPortDriver.PORT_STATUS_CONNECT)
+                    if (nStatus == PortStatusCode.c_PortStatus_Connect)
                     {
                         // A standalone client gets ID 0 on its first connect. Server-created
                         // clients keep the ID they were given.
@@ -235,24 +243,24 @@ namespace MELDARIA.DRABETRO.PortController
                         }
                     }
                     this.ProcessChangeStatus(nStatus);
-                    // A server's client passes its state up to the server. Going back to OPEN
-                    // removes the client, and when it was the last one the server reports ACCEPT.
-                    // Connecting makes the server report CONNECT. A null driver is passed because
+                    // A server's client passes its state up to the server. Closing (Close)
+                    // removes the client, and when it was the last one the server reports Wait.
+                    // Connecting makes the server report Connect. A null driver is passed because
                     // the server handler does not use it.
                     if (this._serverPort != null)
                     {
                         nStatus = -1;
-                        if (this._portDriverStatus == IPortDriver.PORT_STATUS_OPEN)
+                        if (this._portDriverStatus == PortStatusCode.c_PortStatus_Close)
                         {
                             this._serverPort.RemoveClient(this);
                             if (this._serverPort.GetClientCount() <= 0)
                             {
-                                nStatus = IPortDriver.PORT_STATUS_ACCEPT;
+                                nStatus = PortStatusCode.c_PortStatus_Wait;
                             }
                         }
-                        else if (this._portDriverStatus == IPortDriver.PORT_STATUS_CONNECT)
+                        else if (this._portDriverStatus == PortStatusCode.c_PortStatus_Connect)
                         {
-                            nStatus = IPortDriver.PORT_STATUS_CONNECT;
+                            nStatus = PortStatusCode.c_PortStatus_Connect;
                         }
                         if (nStatus != -1)
                         {
@@ -269,7 +277,7 @@ namespace MELDARIA.DRABETRO.PortController
         
         /// <summary>
         /// The client is registered before the application is notified, and only then marked
-        /// CONNECT. With the dispatcher enabled, both callbacks are queued in that order at the
+        /// Connect. With the dispatcher enabled, both callbacks are queued in that order at the
         /// same priority.
         /// </summary>
         public virtual void OnServerAccept(IPortDriver clientDriver, Int32 idClient)
@@ -282,7 +290,7 @@ namespace MELDARIA.DRABETRO.PortController
                     clientPort._serverPort = this;
                     this.AddClient(clientPort, idClient);
                     this.ProcessServerAccept(clientPort, idClient);
-                    clientPort.OnChangeDriverStatus(clientDriver, IPortDriver.PORT_STATUS_CONNECT);
+                    clientPort.OnChangeDriverStatus(clientDriver, PortStatusCode.c_PortStatus_Connect);
                 }
             }
             catch (Exception e)
@@ -532,7 +540,7 @@ namespace MELDARIA.DRABETRO.PortController
 
         /// <summary>
         /// Only closes each client's driver. Removal from the table happens later, when each client
-        /// reports OPEN.
+        /// reports Close.
         /// </summary>
         protected Boolean CloseClient()
         {

@@ -4,8 +4,6 @@ using System.Windows.Threading;
 
 namespace MELDARIA.DRABETRO.PortController
 {
-    public delegate void DispatcherEventHandler(object sender, DispatcherEventArgs e);
-
     public class DispatcherEventArgs : EventArgs
     {
         public const string c_msgNormalExitThread = "Normal Exit Thread";

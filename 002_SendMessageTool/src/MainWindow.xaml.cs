@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Reflection;
-using SendMessageTool.MeldariaControllerCtrl;
 using SendMessageTool.Event;
 
 namespace SendMessageTool

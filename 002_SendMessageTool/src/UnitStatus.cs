@@ -158,7 +158,7 @@ namespace SendMessageTool
             {
                 return false;
             }
-            PortController.PortDirection dire = PortController.PortDirection.TX;
+            PortController.PortDirection dire = PortController.PortDirection.PORT_DIRECT_SEND;
 
             // Each entry is prepended, so the newest line is on top.
             ListMessage = PortController.GetTimeText(dire, message) + ListMessage;
@@ -175,7 +175,7 @@ namespace SendMessageTool
                 return false;
             }
 
-            PortController.PortDirection dire = PortController.PortDirection.RX;
+            PortController.PortDirection dire = PortController.PortDirection.PORT_DIRECT_RECEIVE;
 
             ListMessage = PortController.GetTimeText(dire, arryMessage) + ListMessage;
             return true;

@@ -96,7 +96,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
 			// Status is reported before _IsOpen is cleared, so a handler reading IsOpen still sees
 			// true.
-			ProcessChangeStatus(PortStatus.PORT_STATUS_CLOSE);
+			ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 			_IsOpen = false;
 		}
 		private void OnTcpAccept(TCPAsyncClient pClient)
@@ -136,12 +136,12 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 					_tcpClient = pClient; 
 					_tcpClient.BeginReceive(ReceiveBufferSize, OnTcpReceive);
 
-					ProcessChangeStatus(PortStatus.PORT_STATUS_CONNECT);
+					ProcessChangeStatus(PortStatusCode.c_PortStatus_Connect);
 					_IsOpen = true;
 					return;
 				}
 			}
-			ProcessChangeStatus(PortStatus.PORT_STATUS_CLOSE);
+			ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 			_IsOpen = false;
 		}
 		private void OnTcpReceive(TCPAsyncClient pClient, byte[] aryData)
@@ -169,7 +169,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 		{
 			_udpClient = null;
 
-			ProcessChangeStatus(PortStatus.PORT_STATUS_CLOSE);
+			ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 			_IsOpen = false;
 		}
 		private void OnUdpReceive(UDPClient pClient, byte[] aryData)
@@ -235,14 +235,14 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 			if(IsOpen()) return false;
 			try
 			{
-				PortStatus portStatus = PortStatus.PORT_STATUS_CLOSE;
+				int portStatus = PortStatusCode.c_PortStatus_Close;
 				switch(_PortConfig.PortType)
 				{
 					case SocketPortConfig.SocketPortType.SocketPort_TcpServer :
 						_tcpServer = new TCPServer(OnTcpClose);
 						_tcpServer.BeginAccept(_PortConfig.ServerPortNumber, OnTcpAccept);
 
-						portStatus = PortStatus.PORT_STATUS_OPEN;
+						portStatus = PortStatusCode.c_PortStatus_Wait;
 						bRet = true;
 						break;
 					case SocketPortConfig.SocketPortType.SocketPort_TcpClient :
@@ -250,23 +250,23 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 						_tcpClient.BeginConnect(_PortConfig.ClientEndPoint, 
 												_PortConfig.LocalEndPoint, 
 												OnTcpConnect);
-						// This reports OPEN, not CONNECT. CONNECT or CLOSE follows later from
+						// This reports Wait, not Connect. Connect or Close follows later from
 						// OnTcpConnect once the asynchronous connect ends.
-						portStatus = PortStatus.PORT_STATUS_OPEN;
+						portStatus = PortStatusCode.c_PortStatus_Wait;
 						bRet = true;
 						break;
 					case SocketPortConfig.SocketPortType.SocketPort_UDP:
 						_udpClient = new UDPClient(OnUdpClose);
 						_udpClient.BeginReceive(_PortConfig.ServerPortNumber, OnUdpReceive);
-						// UDP and multicast have no connect step, so they report CONNECT at once.
-						portStatus = PortStatus.PORT_STATUS_CONNECT;
+						// UDP and multicast have no connect step, so they report Connect at once.
+						portStatus = PortStatusCode.c_PortStatus_Connect;
 						bRet = true;
 
 						break;
 					case SocketPortConfig.SocketPortType.SocketPort_MULTICAST:
 						_udpClient = new UDPClient(OnUdpClose);
 						_udpClient.BeginReceiveMulticast(_PortConfig.ClientEndPoint, OnUdpReceive);
-						portStatus = PortStatus.PORT_STATUS_CONNECT;
+						portStatus = PortStatusCode.c_PortStatus_Connect;
 						bRet = true;
 						break;
 				}
@@ -289,7 +289,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 					_tcpServer = null;
 					_tcpClient = null;
 					_udpClient = null;
-					ProcessChangeStatus(PortStatus.PORT_STATUS_CLOSE);
+					ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 				}
 			}
 			return bRet;
@@ -302,7 +302,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 			{
 				// CLOSE is reported before the sockets are closed. The TCP close callback may
 				// report CLOSE a second time.
-				ProcessChangeStatus(PortStatus.PORT_STATUS_CLOSE);
+				ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 				if(_PortConfig.PortType != SocketPortConfig.SocketPortType.SocketPort_UDP &&
 					_PortConfig.PortType != SocketPortConfig.SocketPortType.SocketPort_MULTICAST)
 				{

@@ -67,7 +67,7 @@ namespace BASE.UNUIT
         public UnitRemoteBase()
         {
             // A new unit starts disconnected until a port reports otherwise.
-            _status = (int)PortController.ePortStatus.STATUS_DISCONN;
+            _status = c_PortStatus_Close;
 
             _timerTimeout = new Timer();
             _timerTimeout.Interval = TIMEOUT_INTERVAL;
@@ -184,7 +184,7 @@ namespace BASE.UNUIT
                         portController.SendData(message);
                         // The monitor shows bytes decoded as ASCII, so binary payloads appear with
                         // non-ASCII bytes replaced.
-                        OnMonitoerComMessage(PortController.PortDirection.DIRECT_SEND, ASCIIEncoding.ASCII.GetString(message));
+                        OnMonitoerComMessage(PortController.PortDirection.PORT_DIRECT_SEND, ASCIIEncoding.ASCII.GetString(message));
                         if (_queSendMessage.Count > 0)
                         {
                             OnSendMessageChecked(portController);
@@ -283,7 +283,7 @@ namespace BASE.UNUIT
                         bResult = portInfo.portController.ClosePort();
                         // The disconnect event is raised only if the port was open, but the
                         // controller reference is cleared either way.
-                        OnPortStatusChanged(portInfo.portController, (int)PortController.ePortStatus.STATUS_DISCONN);
+                        OnPortStatusChanged(portInfo.portController, c_PortStatus_Close);
                     }
                     portInfo.portController = null;
                 }
@@ -442,7 +442,7 @@ namespace BASE.UNUIT
         public virtual bool IsConnected(int idClient = -1)
 		{
             bool isConnected = false;
-            if (_status == (int)PortController.ePortStatus.STATUS_CONN)
+            if (_status == c_PortStatus_Connect)
             {
                 isConnected = true;
             }

@@ -68,11 +68,11 @@ namespace BASE.UNUIT
                 if (portController == _portInfo.portController)
                 {
                     clientID = _portInfo.ClientID;
-                    if(status == ((int)BASE_PORT_STATUS.PORT_CONNECTED))
+                    if(status == c_PortStatus_Connect)
                     {
                         _status = status;
                     }
-                    else if(status == ((int)BASE_PORT_STATUS.PORT_DISCONNECTED))
+                    else if(status == c_PortStatus_Close)
                     {
                         _status = status;
                     }
@@ -156,7 +156,7 @@ namespace BASE.UNUIT
             get
             {
                 bool closing = false;
-                if(_statusPanel.GetUnitStatus() == ((int)BASE_PORT_STATUS.PORT_DISCONNECTED))
+                if(_statusPanel.GetUnitStatus() == c_PortStatus_Close)
                 {
                     closing = true;
                 }
@@ -309,7 +309,7 @@ namespace BASE.UNUIT
             {
                 SocketPortConfig portConfig = new SocketPortConfig();
                 portConfig.PortTitle = device.Name;
-                portConfig.PortType = SocketPortConfig.SocketPortType.ASYNC_SOCKPORT;
+                portConfig.PortType = SocketPortConfig.SocketPortType.SocketPort_TcpClient;
                 portConfig.ClientEndPoint.Address = IPAddress.Parse(device.Address);
                 portConfig.ClientEndPoint.Port = device.PortNo;
 
