@@ -100,6 +100,7 @@ namespace SendMessageTool.ScheduleSend {
             if (_isVisibility != isVisibility)
             {
                 _isVisibility = isVisibility;
+                NotifyPropertyChanged("VisibilityPanel");
                 result = true;
             }
 

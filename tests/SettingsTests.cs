@@ -1,0 +1,53 @@
+using System.IO;
+using BASE.UNUIT;
+using Xunit;
+
+namespace SendMessageTool.Tests
+{
+    public class SettingsTests
+    {
+        [Fact]
+        public void ShippedSettingFileIsReadFromTheWorkingFolder()
+        {
+            SystemSettings data = new SystemSettingController().ReadSettingFile("SystemSetting.xml");
+
+            Assert.NotNull(data);
+            Assert.Equal(SystemSettingController.GetCurrentFilePath("SystemSetting.xml"), data._pathSettingFileName);
+            Assert.Equal("UnitTcpClient.dll", data.strUnitDllFileName);
+            Assert.Equal("127.0.0.1", data.strTargetIpAddr);
+            Assert.Equal(2, data.infoCtrlButtonAreaSize.nRowSize);
+            Assert.Equal(3, data.infoCtrlButtonAreaSize.nColumnSize);
+            Assert.Equal(new[] { "STATUS" }, data.listSengMsgButton.Find(b => b.nIndex == 1).listSendMessage);
+            Assert.Equal(0, data.GetOnConnectedEvent().nCtrlButtonNo);
+            Assert.Equal(0, data.GetOnClickedEvent(2).nCtrlTimerNo);
+            Assert.Equal(new[] { "TIMER" }, data.GetOnTimerEvent(0).listSendMessage);
+            Assert.True(data.IsScheduleEvent());
+            Assert.Equal(3, data.GetScheduleEvent(0, 1).nWaitTime);
+            Assert.Equal(new[] { "STEP2" }, data.GetScheduleEvent(0, 1).listSendMessage);
+        }
+
+        [Fact]
+        public void MissingOrBrokenSettingFileGivesNull()
+        {
+            SystemSettingController controller = new SystemSettingController();
+            Assert.Null(controller.ReadSettingFile("NoSuchSetting.xml"));
+
+            string path = Path.Combine(Path.GetTempPath(), "SendMessageToolBroken.xml");
+            File.WriteAllText(path, "this is not xml");
+            Assert.Null(controller.ReadFile(path));
+            File.Delete(path);
+        }
+
+        [Fact]
+        public void LinkModuleReadsTheSameFile()
+        {
+            UnitClientConfigData data = new UnitRemoteClientConfigLoader().ReadFile(
+                SystemSettingController.GetCurrentFilePath("SystemSetting.xml"));
+
+            Assert.NotNull(data);
+            Assert.Equal("127.0.0.1", data.strTargetIpAddr);
+            Assert.Equal("5000", data.strTargetPortNo);
+            Assert.Equal("Send Message Tool", data.strToolTitle);
+        }
+    }
+}
