@@ -120,13 +120,15 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
         /// <return> false=失敗,true=成功 </return>
         public bool AttachProcess( Action<PortController, byte[]> dlgProcessReceive, Action<PortController, int> dlgProcessChangeStatus)
         { 
-            // The return value is always false, even after the handlers were attached.
             bool ret = false;
 
             if( _portController != null)
             {
                 _portController.AttachProcessReceive( dlgProcessReceive);
                 _portController.AttachProcessChangeStatus( dlgProcessChangeStatus);
+
+                // return code
+                ret = true;
             }
             return ret;
         }
