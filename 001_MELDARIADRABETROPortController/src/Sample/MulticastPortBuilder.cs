@@ -19,7 +19,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
         /// the port number is used both locally and for the group endpoint. A bad address gives
         /// null.
         /// </summary>
-        public PortController CreatePort(int portNumber, string strMultiCastAddress, PortController portController, PortProtocol portProtocol)
+        public override PortController CreatePort(int portNumber, string strMultiCastAddress, PortController portController, PortProtocol portProtocol)
         {
             if (portNumber <= 0)
             {

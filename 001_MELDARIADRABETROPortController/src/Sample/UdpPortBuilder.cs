@@ -20,7 +20,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
         /// the local port and the remote endpoint; an address IPAddress.Parse cannot read throws
         /// and is reported as null.
         /// </summary>
-        public PortController CreatePort(int portNumber, string strIpAddress, PortController portController, PortProtocol portProtocol)
+        public virtual PortController CreatePort(int portNumber, string strIpAddress, PortController portController, PortProtocol portProtocol)
         {
             if (portNumber <= 0)
             {
