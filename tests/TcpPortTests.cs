@@ -40,6 +40,7 @@ namespace SendMessageTool.Tests
 
             client.ClosePort();
             Assert.True(Pump.Until(() => clientStatus.Contains(0) && serverStatus[serverStatus.Count - 1] == 1));
+            Assert.Equal(new[] { 1, 2, 0 }, clientStatus);
             server.ClosePort();
             Assert.True(Pump.Until(() => serverStatus[serverStatus.Count - 1] == 0));
             Assert.Equal(new[] { 1, 2, 1, 0 }, serverStatus);

@@ -198,7 +198,7 @@ namespace MELDARIA.DRABETRO.PortController
             {
                 switch (nStatus)
                 {
-                    // When a server closes (Close), all of its clients are closed first.
+                    // When a server closes, all of its clients are closed first.
                     case PortStatusCode.c_PortStatus_Close:
                         this.CloseClient();
                         break;
@@ -243,8 +243,8 @@ namespace MELDARIA.DRABETRO.PortController
                         }
                     }
                     this.ProcessChangeStatus(nStatus);
-                    // A server's client passes its state up to the server. Closing (Close)
-                    // removes the client, and when it was the last one the server reports Wait.
+                    // A server's client passes its state up to the server. Closing removes
+                    // the client, and when it was the last one the server reports Wait.
                     // Connecting makes the server report Connect. A null driver is passed because
                     // the server handler does not use it.
                     if (this._serverPort != null)
