@@ -74,6 +74,18 @@ namespace SendMessageTool.Tests
             Assert.Equal(new[] { "10-05", "10-02-10-10-01-10-03-12", "10-04" }, hostSent);
             Assert.Equal(new[] { "10-06", "10-06" }, clientSent);
             Assert.Equal(new[] { "10-01" }, received);
+
+            // Doubling every DLE of a long payload must still fit the frame.
+            byte[] large = new byte[3000];
+            for (int i = 0; i < large.Length; i++)
+            {
+                large[i] = 0x10;
+            }
+            hostSent.Clear();
+            received.Clear();
+            host.SetSendMessage(large);
+            Assert.True(Pump.Until(() => hostSent.Contains("10-04")));
+            Assert.Equal(new[] { BitConverter.ToString(large) }, received);
         }
 
         [Fact]

@@ -37,6 +37,12 @@ namespace SendMessageTool.Tests
             Assert.Equal(1, protocol.Fired.Count(id => id == 1));
             Assert.False(timer.ResetTimer(1));
             Assert.True(timer.ResetTimer(2));
+
+            // A one-shot timer fires once even while its thread is too busy to take the timeout.
+            Assert.True(timer.SetTimer(3, 50, true, false));
+            System.Threading.Thread.Sleep(400);
+            Pump.Until(() => false, 300);
+            Assert.Equal(1, protocol.Fired.Count(id => id == 3));
         }
 
         [Fact]
@@ -56,6 +62,12 @@ namespace SendMessageTool.Tests
             Assert.False(queue.Remove("X"));
             Assert.True(queue.Remove("A"));
             Assert.Equal(new[] { "B" }, queue.ToArray());
+
+            MessageQueue<int> numbers = new MessageQueue<int>();
+            numbers.AddArray(new[] { 0, 1, 2 });
+            Assert.Equal(0, numbers.Get(-1));
+            Assert.Equal(0, numbers.Get(0));
+            Assert.Equal(new[] { 1, 2 }, numbers.ToArray());
         }
 
         [Fact]

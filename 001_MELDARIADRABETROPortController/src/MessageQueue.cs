@@ -13,6 +13,8 @@ namespace MELDARIA.DRABETRO.PortController
     public class MessageQueue<T>
     {
         protected ConcurrentQueue<T> _items;
+        // Held by Add and by every method that swaps in a rebuilt queue, so no add is lost.
+        private readonly object _lockSwap = new object();
 
         #region Constructor
 
@@ -58,8 +60,11 @@ namespace MELDARIA.DRABETRO.PortController
         /// </summary>
         public int Add(T item)
         {
-            _items.Enqueue(item);
-            return _items.Count;
+            lock (_lockSwap)
+            {
+                _items.Enqueue(item);
+                return _items.Count;
+            }
         }
 
         /// <summary>
@@ -129,7 +134,8 @@ namespace MELDARIA.DRABETRO.PortController
         /// <summary>
         /// Takes out the item at position index by draining the first Count items into a new queue,
         /// then swapping that queue in. Example: with queue A,B,C and index 1, it returns B and
-        /// leaves A,C. An index at or past Count returns default(T) and changes nothing.
+        /// leaves A,C. A negative index, or one at or past Count, returns default(T) and changes
+        /// nothing.
         /// </summary>
         public T Get(int index)
         {
@@ -137,28 +143,28 @@ namespace MELDARIA.DRABETRO.PortController
 
             try
             {
-                int qCnt = _items.Count;
-
-                if (index < qCnt)
+                lock (_lockSwap)
                 {
-                    ConcurrentQueue<T> newQueue = new ConcurrentQueue<T>();
-                    T peekItem = default(T);
+                    int qCnt = _items.Count;
 
-                    for (int i = 0; i < qCnt; i++)
+                    if (index >= 0 && index < qCnt)
                     {
-                        peekItem = Get();
-                        if (i == index)
-                        {
-                            item = peekItem;
-                        }
-                        else
-                        {
-                            newQueue.Enqueue(peekItem);
-                        }
-                    }
+                        ConcurrentQueue<T> newQueue = new ConcurrentQueue<T>();
+                        T peekItem = default(T);
 
-                    if (!item.Equals(default(T)))
-                    {
+                        for (int i = 0; i < qCnt; i++)
+                        {
+                            peekItem = Get();
+                            if (i == index)
+                            {
+                                item = peekItem;
+                            }
+                            else
+                            {
+                                newQueue.Enqueue(peekItem);
+                            }
+                        }
+
                         _items = newQueue;
                     }
                 }
@@ -312,21 +318,24 @@ namespace MELDARIA.DRABETRO.PortController
             bool bRst = false;
             try
             {
-                ConcurrentQueue<T> newQueue = new ConcurrentQueue<T>();
-                foreach (T temp in _items)
+                lock (_lockSwap)
                 {
-                    if (!temp.Equals(item))
+                    ConcurrentQueue<T> newQueue = new ConcurrentQueue<T>();
+                    foreach (T temp in _items)
                     {
-                        newQueue.Enqueue(temp);
+                        if (!temp.Equals(item))
+                        {
+                            newQueue.Enqueue(temp);
+                        }
+                        else
+                        {
+                            bRst = true;
+                        }
                     }
-                    else
+                    if (bRst)
                     {
-                        bRst = true;
+                        _items = newQueue;
                     }
-                }
-                if (bRst)
-                {
-                    _items = newQueue;
                 }
             }
             catch (Exception ex)

@@ -36,7 +36,7 @@ namespace MELDARIA.DRABETRO.PortController
         /// <summary>
         /// Each pass waits on the event and then resets it, so one Set runs the delegate once
         /// unless it returns TPR_CONTINUE. An exception from the delegate ends the loop without any
-        /// report.
+        /// report, and clears IsLoopThread as TPR_BREAK does.
         /// </summary>
         private void ThreadLoopProcess()
         {
@@ -75,7 +75,7 @@ namespace MELDARIA.DRABETRO.PortController
             }
             catch (Exception ex)
             {
-
+                IsLoopThread = false;
             }
         }
 
@@ -120,6 +120,7 @@ namespace MELDARIA.DRABETRO.PortController
                 EndThread();
                 ID = -1;
                 this._Thread = null;
+                _EventWait?.Dispose();
                 _EventWait = null;
                 _thredProcess = null;
                 bRst = true;

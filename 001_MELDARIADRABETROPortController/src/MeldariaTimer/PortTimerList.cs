@@ -323,8 +323,7 @@ namespace MELDARIA.DRABETRO.PortController.MeldariaTimer
                 var wsTimerInfo = new PortTimerInfo();
                 {
                     wsTimerInfo._TimerID = nTimerID;
-                    // AutoReset stays at its default true, so repeating fires without a restart;
-                    // one-shot timers rely on ProcessTimeout stopping them.
+                    // AutoReset follows the repeat flag, set by SetRepeat before each start.
                     wsTimerInfo._Timer = new System.Timers.Timer();
 
                     /* 処理起動デレゲートを指定する */
@@ -346,8 +345,11 @@ namespace MELDARIA.DRABETRO.PortController.MeldariaTimer
         public int GetTimerID( System.Timers.Timer timer)
         {
             var ret = -1;
-            foreach (var item in _TimerList)
+            // Indexed, not enumerated: this runs on a pool thread while the owner may write
+            // entries back.
+            for (var i = 0; i < _TimerList.Count; i++)
             {
+                var item = _TimerList[i];
                 // Compares by reference; a timer that was not in the list gives -1.
                 if (item._Timer.Equals(timer))
                 {
@@ -408,6 +410,8 @@ namespace MELDARIA.DRABETRO.PortController.MeldariaTimer
                 PortTimerInfo wsPortTimerInfo = _TimerList[nIndex];
                 // A copy of the struct is changed, so it must be written back with UpdateTimer.
                 wsPortTimerInfo._bRepeat = bRepeat;
+                // A one-shot timer stops by itself, so a busy thread never gets a second timeout.
+                wsPortTimerInfo._Timer.AutoReset = bRepeat;
                 UpdateTimer(nIndex, wsPortTimerInfo);
                 ret = true;
             }

@@ -16,7 +16,8 @@ namespace MELDARIA.DRABETRO.PortController.Sample
 
         protected override byte[] MakeSendData(byte[] tSndMessage)
         {
-            _tSendData = new byte[c_MessageBuffMax];
+            // Two hex characters a byte, plus STX, ETX and BCC.
+            _tSendData = new byte[tSndMessage.Length * 2 + 3];
             int nIdx = 0;
 
             _tSendData[nIdx++] = 0x02;  // STX

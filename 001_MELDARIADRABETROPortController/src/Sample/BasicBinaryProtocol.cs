@@ -67,7 +67,8 @@ namespace MELDARIA.DRABETRO.PortController.Sample
         /// </summary>
         protected override byte[] MakeSendData(byte[] tSndMessage)
         {
-            _tSendData = new byte[c_MessageBuffMax];
+            // Room for every payload byte doubled, plus DLE STX, DLE ETX and BCC.
+            _tSendData = new byte[tSndMessage.Length * 2 + 5];
             int nIdx = 0;
 
             _tSendData[nIdx++] = 0x10;  // DLE mark

@@ -580,8 +580,8 @@ namespace MELDARIA.DRABETRO.PortController.Sample
         protected virtual byte[] MakeSendData(byte[] tSndMessage)
         {
             // The frame is kept in _tSendData so SendRetryMessage can resend it unchanged after a
-            // NAK or timeout. Payloads over c_MessageBuffMax - 3 bytes overflow this buffer.
-            _tSendData = new byte[c_MessageBuffMax];
+            // NAK or timeout.
+            _tSendData = new byte[tSndMessage.Length + 3];
             int nIdx = 0;
 
             _tSendData[nIdx++] = 0x02;
@@ -691,9 +691,12 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     {
                         _tRcvMessage[_nRcvMessageIndex++] = ucData;
                     }
-                    // Every byte in this state, including ETX, goes into the check code, which
-                    // matches the sender's BCC covering payload and ETX.
-                    _ucCheckCode ^= ucData;
+                    // Every byte in this state but a restarting STX, including ETX, goes into the
+                    // check code, which matches the sender's BCC covering payload and ETX.
+                    if (ucData != 0x02)
+                    {
+                        _ucCheckCode ^= ucData;
+                    }
                     break;
 
                 case BasicProtocolStatus.BASIC_PS_RCV_BCC:

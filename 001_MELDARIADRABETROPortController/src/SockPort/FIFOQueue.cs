@@ -83,7 +83,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                m_rwl.AcquireReaderLock(-1);
+                // Reading moves the read position and count, so it takes the writer lock.
+                m_rwl.AcquireWriterLock(-1);
 
                 if (m_aryBuffer == null)
                 {
@@ -114,7 +115,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                m_rwl.AcquireReaderLock(-1);
+                m_rwl.AcquireWriterLock(-1);
 
                 if (m_aryBuffer == null)
                 {
