@@ -1,7 +1,11 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Windows.Threading;
 using MELDARIA.DRABETRO.PortController;
+using MELDARIA.DRABETRO.PortController.SciPort;
 using MELDARIA.DRABETRO.PortController.Sample;
 using MELDARIA.DRABETRO.PortController.SockPort;
 using Xunit;
@@ -86,6 +90,11 @@ namespace SendMessageTool.Tests
             Assert.True(portB.OpenPort());
             Assert.True(Pump.Until(() => statusA.Contains(2) && statusB.Contains(2)));
 
+            // An empty datagram is data, not a disconnect.
+            using (UdpClient peer = new UdpClient())
+            {
+                peer.Send(new byte[0], 0, new IPEndPoint(IPAddress.Loopback, 47322));
+            }
             Assert.True(portA.SendData(Ascii("to B")));
             Assert.True(Pump.Until(() => rcvB.Count > 0));
             Assert.True(portB.SendData(Ascii("to A")));
@@ -98,11 +107,55 @@ namespace SendMessageTool.Tests
         }
 
         [Fact]
-        public void SerialBuilderGivesPortWithCallbacks()
+        public void UdpClientKeepsTheSocketItHolds()
+        {
+            ConcurrentQueue<string> rcv = new ConcurrentQueue<string>();
+            UDPClient udp = new UDPClient(c => { });
+            udp.BeginReceive(47323, (c, data) => rcv.Enqueue(Encoding.ASCII.GetString(data)));
+            udp.BeginReceive(47324, (c, data) => rcv.Enqueue(Encoding.ASCII.GetString(data)));
+            System.Threading.Thread.Sleep(200);
+            using (UdpClient peer = new UdpClient())
+            {
+                peer.Send(Ascii("new"), 3, new IPEndPoint(IPAddress.Loopback, 47324));
+            }
+            Assert.True(Pump.Until(() => rcv.Count > 0));
+            udp.Close();
+
+            // An adopted socket is closed, and the close reported, like its own.
+            bool closed = false;
+            UDPClient adopted = new UDPClient(Dispatcher.CurrentDispatcher, new UdpClient(47325), c => closed = true);
+            adopted.Close();
+            Assert.True(closed);
+        }
+
+        [Fact]
+        public void TcpServerListensOnItsLatestPortOnly()
+        {
+            TCPServer server = new TCPServer(c => { });
+            server.BeginAccept(47313, c => { });
+            server.BeginAccept(47314, c => { });
+            TcpListener probe = new TcpListener(IPAddress.Any, 47313);
+            probe.Start();
+            probe.Stop();
+            server.Close();
+            server.Close();
+        }
+
+        [Fact]
+        public void BuildersGivePortsOnlyForValidConfig()
         {
             PortController port = new ComPortBuilder().CreatePort("COM99", (p, data) => { }, (p, s) => { });
             Assert.NotNull(port);
             Assert.False(port.OpenPort());
+
+            SciPortConfig serial = new SciPortConfig();
+            serial.BodeRate = 1234;
+            Assert.Null(new SciPortBuilder().CreatePort(serial));
+
+            SocketPortConfig socket = new SocketPortConfig();
+            socket.PortType = SocketPortConfig.SocketPortType.SocketPort_TcpServer;
+            socket.ServerPortNumber = 80;
+            Assert.Null(new SocketPortBuilder().CreatePort(socket));
         }
 
         [Fact]

@@ -836,7 +836,7 @@ namespace MELDARIA.DRABETRO.PortController
             {
                 if (!bRst)
                 {
-                    this._portDriver = null;
+                    this._portProtocol = null;
                 }
             }
             return bRst;

@@ -48,7 +48,11 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
                 _portDriver = new SciPortDriver();
 
                 // 内部ポート設定
-                _portDriver.SetPortConfig( portConfig);
+                // A config the driver refuses fails the build like any other step.
+                if( !_portDriver.SetPortConfig( portConfig))
+                {
+                    throw new ArgumentException( "portConfig");
+                }
 
                 // ポートへの参照を保存
                 _portController		= portController;

@@ -175,8 +175,8 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
             {
                 if (!ret)
                 {
-                    // A port that failed to open is dropped without Dispose and its handlers stay
-                    // attached to it.
+                    // A port that failed to open is disposed, which also closes it if it opened.
+                    _serialPort?.Dispose();
                     _serialPort = null;
                     _IsOpen = false;
                 }
@@ -382,9 +382,8 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
                     return ret;
                 }
 
-                // Validates the current config, not the new name, so an empty or null name is
-                // accepted.
-                if (_PortConfig.IsEnable())
+                // An empty or null name is refused; the rest of the current config must be valid.
+                if (!string.IsNullOrEmpty(portName) && _PortConfig.IsEnable())
                 {
                     _PortConfig.PortName = portName;
                     ret = true;

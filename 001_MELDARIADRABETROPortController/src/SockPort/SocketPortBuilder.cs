@@ -44,8 +44,11 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 // PortDriverインスタンスのSocket型Port版を生成
                 _portDriver = new SocketPortDriver();
                 // The config is applied before attaching, so the controller only ever sees a
-                // configured driver.
-                _portDriver.SetPortConfig(portConfig);
+                // configured driver; a config the driver refuses fails the build.
+                if (!_portDriver.SetPortConfig(portConfig))
+                {
+                    throw new ArgumentException("portConfig");
+                }
 
                 // PortControllerインスタンスは情報の引数参照
                 _portController = portController;

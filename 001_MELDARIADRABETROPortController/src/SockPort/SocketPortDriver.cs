@@ -86,9 +86,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 		{
 			if(pClient != null)
 			{
-				// _tcpClient can already be null here, for example after ClosePort, and Equals
-				// would then throw.
-				if(_tcpClient.Equals(pClient))
+				// _tcpClient can already be null here, for example after ClosePort.
+				if(pClient.Equals(_tcpClient))
 				{
 					_tcpClient = null;
 				}
@@ -110,8 +109,9 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 				{
 					SocketPortDriver portClient = new SocketPortDriver(this, pClient, idClient);
 
-					// The server keeps only the first accepted client as its own _tcpClient. Later
-					// clients are reachable only through their child drivers.
+					// The server keeps only the first accepted client as its own _tcpClient, until
+					// that client closes. Later clients are reachable only through their child
+					// drivers.
 					if(_tcpClient == null)
 					{
 						_tcpClient = pClient;
@@ -119,7 +119,14 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
 					// Close and receive events go to the child driver, so its own _tcpClient and
 					// _IsOpen decide whether the data is delivered.
-					pClient.AttachProcessClose(portClient.OnTcpClose);
+					pClient.AttachProcessClose(c =>
+					{
+						if(c == _tcpClient)
+						{
+							_tcpClient = null;
+						}
+						portClient.OnTcpClose(c);
+					});
 					pClient.BeginReceive(ReceiveBufferSize, portClient.OnTcpReceive);
 					ProcessServerAccept(portClient, idClient);
 

@@ -75,8 +75,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 		#region IDisposable Members
         
         /// <summary>
-        /// Closes only if a socket is still held. The finalizer is suppressed once disposal has
-        /// run.
+        /// Closes only if a socket is still held, and releases the worker threads. The finalizer
+        /// is suppressed once disposal has run.
         /// </summary>
         public void Dispose()
 		{
@@ -85,6 +85,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 this.m_bDisposed = true;
                 if (this.m_sock != null)
                     this.Close();
+                DisposeThread();
 				GC.SuppressFinalize(this);
 			}
 		}
@@ -281,7 +282,15 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                     this.m_sock = null;
                     if (s.Connected)
                     {
-                        s.Shutdown(SocketShutdown.Both);
+                        // A peer that reset the connection makes Shutdown throw; the socket is
+                        // still closed and the close reported below.
+                        try
+                        {
+                            s.Shutdown(SocketShutdown.Both);
+                        }
+                        catch (SocketException)
+                        {
+                        }
                     }
                     s.Close();
                     s.Dispose();

@@ -42,14 +42,16 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 // Ignores completions from a listener that has already been replaced or closed.
                 if(this._server != null && this._server.Equals(_sock))
                 {
+                    // The next accept is armed first, so a connection reset before EndAccept
+                    // does not stop the server from accepting.
+                    this._server.BeginAccept(new AsyncCallback(this.OnAccept), this._server);
+
                     // 접속되었다(?)
                     // BeginAccept 가 제대로 수행되려면 EndAccept 가 수행되어야 한다.(ㅋ)
                     Socket conn = _sock.EndAccept(ar);
                     // 접속에 Reset 된 경우 체크 방법을 강구해 낼 수 없음(ㅠㅠ)
                     // 최초의 listen을 headed하는 방식에서는 listening 대기할 방법이 없으니
                     // 최초의 listen을 유지하고 다음의 BeginAccept() 를 멤버로 하는 쓰레드를 구현해 낼 수 있겠다.
-
-                    this._server.BeginAccept(new AsyncCallback(this.OnAccept), this._server);
 
                     var svrIpPort = conn.LocalEndPoint as IPEndPoint;
                     if (svrIpPort != null)
@@ -67,8 +69,12 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         public IAsyncResult BeginAccept(int nListenPort,
             Action<TCPAsyncClient> dlgProcessAccept)
         {
-            // A second BeginAccept replaces _server without closing the earlier listener.
+            // A second BeginAccept closes the earlier listener and replaces it.
             this.m_dicProcessAccept[nListenPort] = dlgProcessAccept;
+            if (this._server != null)
+            {
+                this._server.Close();
+            }
             this._server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
             // 지금 하고 있는게 Listen 소켓 이니... Listen 소켓이 쓰이는 곳이니...
@@ -81,6 +87,11 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         }
         public void Close()
         {
+            // Closing before any BeginAccept, or a second time, has nothing to close.
+            if (this._server == null)
+            {
+                return;
+            }
             try
             {
                 this._server.Shutdown(SocketShutdown.Both);

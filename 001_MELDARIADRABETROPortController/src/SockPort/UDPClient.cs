@@ -120,8 +120,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 {
                     this.Close();
                 }
-                // Suppressing finalization here means DisposeThread is reached only from the
-                // finalizer, never from an explicit Dispose.
+                // The worker is released here too, since the finalizer is suppressed.
+                this.DisposeThread();
                 GC.SuppressFinalize(this);
             }
         }
@@ -175,24 +175,18 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 }
                 else
                 {
-                    /* 通信切断を検知 */
-                    if (this.m_sock == sender)
-                    {
-                        // Only the current socket goes through Close, which also ends the send
-                        // thread and fires ProcessClose; a stale socket is closed quietly.
-                        this.Close();
-                    }
-                    else
-                    {
-                        sender.Close();
-                    }
-                    /* 以降は繰り返さない */
+                    // An empty datagram is valid data, not a disconnect: keep receiving.
+                    sender.BeginReceive(OnReceive, sender);
                 }
             }
             catch (SocketException e)
             {
                 // Any socket error ends receiving for good; no further BeginReceive is issued.
-                this.Close();
+                // Only the current socket goes through Close; a stale one is already closed.
+                if (this.m_sock == ar.AsyncState)
+                {
+                    this.Close();
+                }
 
                 switch (e.SocketErrorCode)
                 {
@@ -203,7 +197,10 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             catch (ObjectDisposedException)
             {
                 /* ソケットクローズ 処理無し */
-                this.Close();
+                if (this.m_sock == ar.AsyncState)
+                {
+                    this.Close();
+                }
             }
         }
 
@@ -479,7 +476,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                         temp.DropMulticastGroup(m_ipRcvEndPoint.Address);
                     }
 
-                    var point = this.m_ipRcvEndPoint.Port;
+                    // An adopted socket has no receive end point.
+                    var point = this.m_ipRcvEndPoint?.Port;
                     this.m_ipRcvEndPoint = null;
                     this.m_sock = null;
 
@@ -518,6 +516,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             }
 
             this.m_ipRcvEndPoint = new IPEndPoint(IPAddress.Any, nPortNo);
+            m_isMulticast = false;
 
             // Binds to all local addresses on the port; throws if the port is already bound.
             this.m_sock = new UdpClient(this.m_ipRcvEndPoint);
