@@ -27,6 +27,29 @@ namespace SendMessageTool.Tests
         }
 
         [Fact]
+        public void BinarySettingDataReadsBackWhatWasWritten()
+        {
+            SystemSettingController controller = new SystemSettingController();
+            SystemSettings written = controller.ReadSettingFile("SystemSetting.xml");
+            written.infoCtrlButtonAreaSize.nRowSize = 4;
+            written.listSengMsgButton[1].strButtonTitle = "Query";
+            written.listSengMsgButton[1].listSendMessage[0] = "QUERY";
+            written.listScheduleEvent[0].listEvent[1].nWaitTime = 7;
+            written.listScheduleEvent[0].listEvent[1].listSendMessage[0] = "STEPX";
+
+            SystemSettings read = controller.ReadSettingFile("SystemSetting.xml");
+            Assert.True(read.SetSettingData(written.GetSettingData()));
+            Assert.Equal(4, read.infoCtrlButtonAreaSize.nRowSize);
+            Assert.Equal(3, read.infoCtrlButtonAreaSize.nColumnSize);
+            Assert.Equal(1, read.listSengMsgButton[1].nIndex);
+            Assert.Equal("Query", read.listSengMsgButton[1].strButtonTitle);
+            Assert.Equal(new[] { "QUERY" }, read.listSengMsgButton[1].listSendMessage);
+            Assert.Equal(1000, read.GetOnClickedEvent(2).nSetTimerValue);
+            Assert.Equal(7, read.GetScheduleEvent(0, 1).nWaitTime);
+            Assert.Equal(new[] { "STEPX" }, read.GetScheduleEvent(0, 1).listSendMessage);
+        }
+
+        [Fact]
         public void MissingOrBrokenSettingFileGivesNull()
         {
             SystemSettingController controller = new SystemSettingController();

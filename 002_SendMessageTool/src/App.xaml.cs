@@ -26,7 +26,7 @@ namespace SendMessageTool
 
         /// <summary>
         /// Each key=value argument becomes an entry, and arguments without '=' are skipped. A
-        /// repeated key makes Dictionary.Add throw.
+        /// repeated key keeps its last value.
         /// </summary>
         private void Application_Startup(object sender, StartupEventArgs eventStartup)
         {
@@ -36,7 +36,7 @@ namespace SendMessageTool
                 StartupEventParam startupEventParam = ParseStartupEventParam(param);
                 if (startupEventParam != null)
                 {
-                    _dicStartupEvents.Add(startupEventParam.textKey, startupEventParam.textValue);
+                    _dicStartupEvents[startupEventParam.textKey] = startupEventParam.textValue;
                 }
             }
         }

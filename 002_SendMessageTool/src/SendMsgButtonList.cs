@@ -87,6 +87,11 @@ namespace SendMessageTool
             try
             {
                 // 現在のリスト状態をクリアする
+                // Buttons of an earlier call leave the grid too, with their click handlers.
+                foreach (Button oldButton in _listSndButton)
+                {
+                    targetGrid.Children.Remove(oldButton);
+                }
                 _listSndButton.Clear();
                 // グリッド属性を設定する
                 if(SetGridDefinition(targetGrid, sizeGridRow, sizeGridColumn) == false) { return false; }
@@ -146,7 +151,7 @@ namespace SendMessageTool
                 // 現在のリスト状態をクリアする
                 _listSndButton.Clear();
                 // グリッドのエレメントを取得し、ボタンエレメントを設定する
-                foreach (Control ct in targetGrid.Children)
+                foreach (UIElement ct in targetGrid.Children)
                 {
                     if (ct is Button btn)
                     {
@@ -208,8 +213,9 @@ namespace SendMessageTool
             {
                 foreach (var ctrl in _listSndButton)
                 {
-                    // Every registered button gets the same value, whatever its own state was.
-                    ctrl.IsEnabled = bEnable;
+                    // Every registered button gets the same value, whatever its own state was. The
+                    // current value is set, so a binding from CreateButton stays in force.
+                    ctrl.SetCurrentValue(Control.IsEnabledProperty, bEnable);
                 }
                 bRet = true;
             }

@@ -764,9 +764,9 @@ namespace SendMessageTool
         public void Read(Stream ms)
         {
             BinaryReader br = new BinaryReader(ms);
-            // Each size is read as a single byte, so only values 0..255 can be restored.
-            nRowSize = br.ReadByte();
-            nColumnSize = br.ReadByte();
+            // Each size is read as the four-byte integer Write wrote.
+            nRowSize = br.ReadInt32();
+            nColumnSize = br.ReadInt32();
         }
 
         /// <summary>
@@ -841,9 +841,13 @@ namespace SendMessageTool
         public void Read(Stream ms)
         {
             BinaryReader br = new BinaryReader(ms);
-            // The index is read as a single byte, range 0..255.
-            nIndex = br.ReadByte();
+            nIndex = br.ReadInt32();
             strButtonTitle = br.ReadString();
+            // As many messages are read as this entry already holds.
+            for (int i = 0; i < listSendMessage.Count; i++)
+            {
+                listSendMessage[i] = br.ReadString();
+            }
         }
         /// <summary>
         /// 指定したストリームに設定データを書き込む
@@ -1110,9 +1114,13 @@ namespace SendMessageTool
         public void Read(Stream ms)
         {
             BinaryReader br = new BinaryReader(ms);
-            // The index is read as a single byte, range 0..255.
-            nIndex = br.ReadByte();
+            nIndex = br.ReadInt32();
             nWaitTime = br.ReadInt32();
+            // As many messages are read as this entry already holds.
+            for (int i = 0; i < listSendMessage.Count; i++)
+            {
+                listSendMessage[i] = br.ReadString();
+            }
         }
         /// <summary>
         /// 指定したストリームに設定データを書き込む
@@ -1275,7 +1283,6 @@ namespace SendMessageTool
             ScheduleEventData ret = null;
             // index is compared with nIndex values, not list positions. The first entry with a
             // matching nIndex is returned, or null if none matches.
-            if (index >= listEvent.Count) { return ret; }
             foreach(var data in listEvent)
             {
                 if(data.nIndex == index) { ret = data; break; }

@@ -330,7 +330,6 @@ namespace SendMessageTool
                         SetSendLastMessageText(str);
                     }
                 }
-                isResult = true;
             }
             catch (Exception)
             {

@@ -93,6 +93,7 @@ namespace SendMessageTool.Event
             {
                 _eventHost.SendMessage(eventData.listSendMessage);
             }
+            isResult = true;
 
             return isResult;
         }
