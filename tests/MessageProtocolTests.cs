@@ -49,6 +49,14 @@ namespace SendMessageTool.Tests
 
             Assert.Empty(protocol.GetReceiveMessage(Ascii("AB")));
             Assert.Equal(new[] { Ascii("ABC") }, protocol.GetReceiveMessage(Ascii("C\r\n")));
+
+            // A chunk longer than the line buffer keeps every short line in it.
+            StringBuilder chunk = new StringBuilder();
+            for (int i = 0; i < 200; i++)
+            {
+                chunk.Append("LINE" + i + "\r\n");
+            }
+            Assert.Equal(200, protocol.GetReceiveMessage(Ascii(chunk.ToString())).Count);
         }
 
         [Fact]
@@ -61,6 +69,22 @@ namespace SendMessageTool.Tests
             Assert.Empty(protocol.GetReceiveMessage(Ascii("XY")));
             Assert.True(Pump.Until(() => timedOut.Count > 0, 3000));
             Assert.Equal(new[] { Ascii("XY") }, timedOut);
+        }
+
+        [Fact]
+        public void TimeoutPostedBeforeMoreTextDoesNotCutTheLine()
+        {
+            MessageProtocol protocol = Protocol(0);
+            List<byte[]> timedOut = new List<byte[]>();
+            protocol.EventOnRcvMsgTimeout += message => timedOut.Add(message);
+
+            // The timeout fires while this thread is busy; more text restarts it before it is run.
+            Assert.Empty(protocol.GetReceiveMessage(Ascii("AB")));
+            System.Threading.Thread.Sleep(1300);
+            Assert.Empty(protocol.GetReceiveMessage(Ascii("CD")));
+            Pump.Until(() => false, 300);
+            Assert.Empty(timedOut);
+            Assert.Equal(new[] { Ascii("ABCD") }, protocol.GetReceiveMessage(Ascii("\r\n")));
         }
     }
 }

@@ -56,7 +56,8 @@ namespace BASE.UNUIT
 		/// <param name="eEventArges">not use</param>
 		protected void OnTimer( Object stateInfo, ElapsedEventArgs eEventArges )
 		{
-			Action<int> cb = new Action<int>( ProcessTimeout );
+			// A tick of a timer that was reset or replaced before the tick is handled is dropped.
+			Action<int> cb = new Action<int>( idTimer => { if ( stateInfo == _Timer ) ProcessTimeout( idTimer ); } );
 			if ( EnableDispatcher )
 			{
 				// Elapsed fires on a pool thread. Posting it to the dispatcher keeps timeout
@@ -66,7 +67,7 @@ namespace BASE.UNUIT
 			}
 			else
 			{
-				ProcessTimeout( _idTimer );
+				cb( _idTimer );
 			}
 		}
 
@@ -77,8 +78,8 @@ namespace BASE.UNUIT
 		/// <returns>true</returns>
 		protected bool InitTimer( int nTimerID )
 		{
-			// A new timer replaces the old one. The old timer is stopped but keeps its Elapsed
-			// handler, so a tick already in flight can still run.
+			// A new timer replaces the old one. The old timer is stopped, and a tick of it already
+			// in flight is dropped by OnTimer.
 			if ( _Timer != null )
 			{
 				_Timer.Stop();
@@ -87,6 +88,8 @@ namespace BASE.UNUIT
 
 			_idTimer = nTimerID;
 			_Timer = new System.Timers.Timer();
+			// One tick a timer: ProcessTimeout ends it on the first timeout.
+			_Timer.AutoReset = false;
 			_Timer.Elapsed += new ElapsedEventHandler( OnTimer );
 
 			return true;
@@ -134,6 +137,8 @@ namespace BASE.UNUIT
 				//set timer id
 				nStoppedID = _idTimer;
 			}
+			// Dropped, so a tick already posted for it does not raise the timeout.
+			_Timer = null;
 
 			return nStoppedID;
 		}
@@ -147,8 +152,7 @@ namespace BASE.UNUIT
 			//Stop counting
 			if ( _Timer != null )
 			{
-				// Acts as a one-shot: the timer is disposed on the first timeout even though
-				// System.Timers.Timer would otherwise repeat.
+				// Acts as a one-shot: the timer is disposed on the first timeout.
 				_Timer.Stop();
 				_Timer.Dispose();
 				_Timer = null;

@@ -374,9 +374,11 @@ namespace BASE.UNIT.TCP
 				return rtRcvData;
 			}
 
-			int lengthRcvData = arrayReceiveData.Length - indexStart;
-			// On overflow the partial message is dropped and no bytes are counted as read, so
-			// GetReceiveMessage stops processing this chunk.
+			// Only the text up to the next CR or LF joins the buffered message. On overflow the
+			// partial message is dropped and no bytes are counted as read, so GetReceiveMessage
+			// stops processing this chunk.
+			int indexCrLf = Array.FindIndex( arrayReceiveData, indexStart, data => data == 0x0D || data == 0x0A );
+			int lengthRcvData = ( indexCrLf < 0 ? arrayReceiveData.Length : indexCrLf ) - indexStart;
 			if ( ( _indexRcvMessage + lengthRcvData ) > c_rcvMessageBuffSize )
 			{
 				_indexRcvMessage = 0;
