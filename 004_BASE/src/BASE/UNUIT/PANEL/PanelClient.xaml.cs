@@ -122,6 +122,7 @@ namespace BASE.UNUIT.PANEL
             if(_panel != null)
             {
                 _panel.OnConnctClicked += OnConnctHandler;
+                result = true;
             }
             return (result);
         }
