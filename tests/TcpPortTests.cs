@@ -45,5 +45,18 @@ namespace SendMessageTool.Tests
             Assert.True(Pump.Until(() => serverStatus[serverStatus.Count - 1] == 0));
             Assert.Equal(new[] { 1, 2, 1, 0 }, serverStatus);
         }
+
+        [Fact]
+        public void TcpClientRefusedEndsClosed()
+        {
+            List<int> clientStatus = new List<int>();
+            PortController client = new TcpClientPortBuilder().CreatePort(47312, "127.0.0.1",
+                (port, data) => { }, (port, status) => clientStatus.Add(status));
+
+            Assert.True(client.OpenPort());
+            Assert.True(Pump.Until(() => clientStatus.Contains(0)));
+            Assert.Equal(new[] { 1, 0 }, clientStatus);
+            Assert.False(client.IsOpen());
+        }
     }
 }

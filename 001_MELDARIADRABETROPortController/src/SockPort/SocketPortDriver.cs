@@ -254,14 +254,15 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 						break;
 					case SocketPortConfig.SocketPortType.SocketPort_TcpClient :
 						_tcpClient = new TCPAsyncClient(OnTcpClose);
+						// This reports Wait, not Connect, before the connect starts, so the Connect or
+						// Close that OnTcpConnect reports once the connect ends always comes last.
+						_IsOpen	= true;
+						ProcessChangeStatus(PortStatusCode.c_PortStatus_Wait);
 						_tcpClient.BeginConnect(_PortConfig.ClientEndPoint, 
 												_PortConfig.LocalEndPoint, 
 												OnTcpConnect);
-						// This reports Wait, not Connect. Connect or Close follows later from
-						// OnTcpConnect once the asynchronous connect ends.
-						portStatus = PortStatusCode.c_PortStatus_Wait;
 						bRet = true;
-						break;
+						return bRet;
 					case SocketPortConfig.SocketPortType.SocketPort_UDP:
 						_udpClient = new UDPClient(OnUdpClose);
 						_udpClient.BeginReceive(_PortConfig.ServerPortNumber, OnUdpReceive);
@@ -296,6 +297,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 					_tcpServer = null;
 					_tcpClient = null;
 					_udpClient = null;
+					_IsOpen = false;
 					ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 				}
 			}
