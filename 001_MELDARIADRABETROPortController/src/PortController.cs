@@ -93,7 +93,7 @@ namespace MELDARIA.DRABETRO.PortController
         public PortController()
         {
             this._idClientMax = 0;
-            ClientID = -1;
+            ClientID = (Int32)PortControllerId.ID_DEFAULT;
             _portDriver = null;
             _portProtocol = null;
             _ProcessReceive = null;
@@ -237,7 +237,7 @@ namespace MELDARIA.DRABETRO.PortController
                     {
                         // A standalone client gets ID 0 on its first connect. Server-created
                         // clients keep the ID they were given.
-                        if (ClientID == -1)
+                        if (ClientID == (Int32)PortControllerId.ID_DEFAULT)
                         {
                             ClientID = 0;
                         }

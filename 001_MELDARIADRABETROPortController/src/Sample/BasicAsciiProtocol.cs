@@ -20,9 +20,9 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             _tSendData = new byte[tSndMessage.Length * 2 + 3];
             int nIdx = 0;
 
-            _tSendData[nIdx++] = 0x02;  // STX
-            nIdx += (int)usMakeAscii(tSndMessage, _tSendData, nIdx);
-            _tSendData[nIdx++] = 0x03;  // ETX
+            _tSendData[nIdx++] = c_ASCII_STX;
+            nIdx += usMakeAscii(tSndMessage, _tSendData, nIdx);
+            _tSendData[nIdx++] = c_ASCII_ETX;
             // The BCC covers the hex characters and ETX, starting after STX at index 1.
             Byte ucBcc = GetBccData(_tSendData, 1, nIdx);
             _tSendData[nIdx++] = ucBcc;

@@ -25,7 +25,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             byte[] tAnswer = new byte[2];
             int nIdx = 0;
 
-            tAnswer[nIdx++] = 0x10; // DLE mark
+            tAnswer[nIdx++] = c_ASCII_DLE;
 
             if (nAnsCode > 0)
             {
@@ -35,16 +35,16 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             switch (nAnsCode)
             {
                 case c_RcvAnswerCode_ACK:
-                    tAnswer[nIdx++] = (byte)0x06;
+                    tAnswer[nIdx++] = c_ASCII_ACK;
                     break;
                 case c_RcvAnswerCode_NAK:
-                    tAnswer[nIdx++] = (byte)0x15;
+                    tAnswer[nIdx++] = c_ASCII_NAK;
                     break;
                 case c_RcvAnswerCode_ENQ:
-                    tAnswer[nIdx++] = (byte)0x05;
+                    tAnswer[nIdx++] = c_ASCII_ENQ;
                     break;
                 case c_RcvAnswerCode_EOT:
-                    tAnswer[nIdx++] = (byte)0x04;
+                    tAnswer[nIdx++] = c_ASCII_EOT;
                     break;
                 default:
                     nAnsCode = 0;
@@ -71,23 +71,23 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             _tSendData = new byte[tSndMessage.Length * 2 + 5];
             int nIdx = 0;
 
-            _tSendData[nIdx++] = 0x10;  // DLE mark
-            _tSendData[nIdx++] = 0x02;  // STX
+            _tSendData[nIdx++] = c_ASCII_DLE;
+            _tSendData[nIdx++] = c_ASCII_STX;
 
             byte ucBcc = 0;
             foreach (var ucData in tSndMessage)
             {
                 _tSendData[nIdx++] = ucData;
-                if (ucData == 0x10)
+                if (ucData == c_ASCII_DLE)
                 {
                     _tSendData[nIdx++] = ucData;
                 }
                 ucBcc ^= ucData;
             }
 
-            _tSendData[nIdx++] = 0x10;  // DLE mark
-            _tSendData[nIdx++] = 0x03;  // ETX
-            ucBcc ^= 0x03;
+            _tSendData[nIdx++] = c_ASCII_DLE;
+            _tSendData[nIdx++] = c_ASCII_ETX;
+            ucBcc ^= c_ASCII_ETX;
             _tSendData[nIdx++] = ucBcc;
 
             Array.Resize(ref _tSendData, nIdx);
@@ -109,7 +109,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     // a control code counts only right after it.
                     if (_bRcvDLE == true)
                     {
-                        if (ucData == 0x05)
+                        if (ucData == c_ASCII_ENQ)
                         {
                             //WUP-BASIC-MODE-3.2.3.2.1. STX 수신을 기다리는 상태로 전환.
                             SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
@@ -119,7 +119,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         }
                         _bRcvDLE = false;
                     }
-                    else if (ucData == 0x10)
+                    else if (ucData == c_ASCII_DLE)
                     {
                         _bRcvDLE = true;
                     }
@@ -128,24 +128,24 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                 case BasicProtocolStatus.BASIC_PS_RCV_STX:
                     if (_bRcvDLE == true)
                     {
-                        if (ucData == 0x02)
+                        if (ucData == c_ASCII_STX)
                         {
                             //WUP-BASIC-MODE-3.2.3.2.2. STX에 대한 적절한 처리방법을 구현해야만 합니다.
                             SetStatus(BasicProtocolStatus.BASIC_PS_RCV_DATA, 10);
                             _nRcvMessageIndex = 0;
                             _ucCheckCode = 0;
                         }
-                        else if (ucData == 0x05)
+                        else if (ucData == c_ASCII_ENQ)
                         {
                             //WUP-BASIC-MODE-3.2.3.2.3	통신 오염 시 패킷을 버리고 재송신 요구에 긍정적인 응답(ACK)을 송신해야 합니다.
                             nAnswer = c_RcvAnswerCode_ACK;
                             _nRetryCounter = 0;
                         }
-                        else if (ucData == 0x03)
+                        else if (ucData == c_ASCII_ETX)
                         {
                             nAnswer = c_RcvAnswerCode_NAK;
                         }
-                        else if (ucData == 0x04)
+                        else if (ucData == c_ASCII_EOT)
                         {
                             if (_lstSndMessage.Count == 0)
                             {
@@ -159,7 +159,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         }
                         _bRcvDLE = false;
                     }
-                    else if (ucData == 0x10)
+                    else if (ucData == c_ASCII_DLE)
                     {
                         _bRcvDLE = true;
                     }
@@ -169,38 +169,38 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     if (_bRcvDLE == true)
                     {
                         // Check ETX
-                        if (ucData == 0x3)
+                        if (ucData == c_ASCII_ETX)
                         {
                             // WUP-BASIC-MODE-3.2.3.2.4
                             SetStatus(BasicProtocolStatus.BASIC_PS_RCV_BCC, 10);
                             _ucCheckCode ^= ucData;
                         }
                         // Check DLE in data
-                        else if (ucData == 0x10)
+                        else if (ucData == c_ASCII_DLE)
                         {
                             bInData = true;
                         }
                         // Check STX
-                        else if (ucData == 0x02)
+                        else if (ucData == c_ASCII_STX)
                         {
                             _nRcvMessageIndex = 0;
                             _ucCheckCode = 0;
                         }
-                        else if (ucData == 0x05)
+                        else if (ucData == c_ASCII_ENQ)
                         {
                             SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
 
                             nAnswer = c_RcvAnswerCode_ACK;
                             _nRetryCounter = 0;
                         }
-                        else if (ucData == 0x04)
+                        else if (ucData == c_ASCII_EOT)
                         {
                             SetStatus(BasicProtocolStatus.BASIC_PS_IDLE, 10);
                         }
 
                         _bRcvDLE = false;
                     }
-                    else if (ucData == 0x10)
+                    else if (ucData == c_ASCII_DLE)
                     {
                         _bRcvDLE = true;
 
@@ -258,14 +258,14 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                 case BasicProtocolStatus.BASIC_PS_SND_ENQACK:
                     // A DLE before an answer is only recorded, and the next byte is read as the
                     // answer without checking that the DLE came first.
-                    if (ucData == 0x10)
+                    if (ucData == c_ASCII_DLE)
                     {
                         _bRcvDLE = true;
                     }
                     else
                     {
                         // WUP - BASIC - MODE - 3.2.3.1.5.3.긍정적인 응답(ACK)
-                        if (ucData == 0x06)
+                        if (ucData == c_ASCII_ACK)
                         {
                             byte[] tSndData = GetSendMessage();
                             SendMessage(tSndData);
@@ -273,7 +273,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                             _nRetryCounter = 0;
                         }
                         // WUP - BASIC - MODE - 3.2.3.1.5.4.부정적 응답(NAK)
-                        else if (ucData == 0x15)
+                        else if (ucData == c_ASCII_NAK)
                         {
                             _nRetryCounter++;
                             if (_nRetryCounter <= c_RetryMax)
@@ -287,7 +287,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                             }
                         }
                         // WUP - BASIC - MODE - 3.2.3.1.5.5.Client는 강제의 통신 개시(ENQ)에 응답하여 Setting 을 구현 필수.
-                        else if ((ucData == 0x05) && (_protocolMode != BasicProtocolMode.BASIC_MODE_HOST))
+                        else if ((ucData == c_ASCII_ENQ) && (_protocolMode != BasicProtocolMode.BASIC_MODE_HOST))
                         {
                             // 3.2.3.1.5.5. STX 대기 상태로 전환 후, 3.2.3.1.5. 송신 요구(ENQ)에 대하여, 긍정적인 응답(ACK)을 송신한다.
                             SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
@@ -299,13 +299,13 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     break;
 
                 case BasicProtocolStatus.BASIC_PS_SND_MSGACK:
-                    if (ucData == 0x10)
+                    if (ucData == c_ASCII_DLE)
                     {
                         _bRcvDLE = true;
                     }
                     else {
                         // WUP-BASIC-MODE-3.2.3.1.5.3.긍정적인 응답(ACK)
-                        if (ucData == 0x06)
+                        if (ucData == c_ASCII_ACK)
                         {
                             //큐에 남은게 뭔가 있으면
                             if (_lstSndMessage.Count > 0)
@@ -321,7 +321,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                             }
                         }
                         // WUP-BASIC-MODE-3.2.3.1.5.4.부정적 응답(NAK)
-                        else if (ucData == 0x15)
+                        else if (ucData == c_ASCII_NAK)
                         {
                             _nRetryCounter++;
                             if (_nRetryCounter <= c_RetryMax)
@@ -336,7 +336,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                             }
                         }
                         // WUP-BASIC-MODE-3.2.3.1.5.3. 긍정적인 응답(ACK)
-                        else if (ucData == 0x04)
+                        else if (ucData == c_ASCII_EOT)
                         {
                             SetStatus(BasicProtocolStatus.BASIC_PS_IDLE, 10);
                         }

@@ -112,7 +112,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             // grows while the line stays quiet.
             SetTimer(c_TimerID, c_Timeout);
 
-            ProcessChangeStatus(3);
+            ProcessChangeStatus(PortStatusCode.c_PortStatus_Received);
 
             try
             {
@@ -476,16 +476,16 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             switch (nAnsCode)
             {
                 case c_RcvAnswerCode_ACK:
-                    tAnswer[0] = (byte)0x06;
+                    tAnswer[0] = c_ASCII_ACK;
                     break;
                 case c_RcvAnswerCode_NAK:
-                    tAnswer[0] = (byte)0x15;
+                    tAnswer[0] = c_ASCII_NAK;
                     break;
                 case c_RcvAnswerCode_ENQ:
-                    tAnswer[0] = (byte)0x05;
+                    tAnswer[0] = c_ASCII_ENQ;
                     break;
                 case c_RcvAnswerCode_EOT:
-                    tAnswer[0] = (byte)0x04;
+                    tAnswer[0] = c_ASCII_EOT;
                     break;
                 default:
                     tAnswer[0] = 0;
@@ -584,7 +584,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             _tSendData = new byte[tSndMessage.Length + 3];
             int nIdx = 0;
 
-            _tSendData[nIdx++] = 0x02;
+            _tSendData[nIdx++] = c_ASCII_STX;
             byte ucBcc = 0;
 
             foreach (var ucData in tSndMessage)
@@ -593,8 +593,8 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                 ucBcc ^= ucData;
             }
 
-            _tSendData[nIdx++] = 0x03;
-            ucBcc ^= 0x03;
+            _tSendData[nIdx++] = c_ASCII_ETX;
+            ucBcc ^= c_ASCII_ETX;
             _tSendData[nIdx++] = ucBcc;
 
             Array.Resize(ref _tSendData, nIdx);
@@ -611,7 +611,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             {
                 case BasicProtocolStatus.BASIC_PS_IDLE:
 
-                    if (ucData == 0x05)
+                    if (ucData == c_ASCII_ENQ)
                     {
                         //WUP-BASIC-MODE-3.2.3.2.1. STX 수신을 기다리는 상태로 전환.
                         SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
@@ -626,24 +626,24 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                 case BasicProtocolStatus.BASIC_PS_RCV_STX:
                     // A new STX resets the index and check code, so any partial frame before it is
                     // dropped.
-                    if (ucData == 0x02)
+                    if (ucData == c_ASCII_STX)
                     {
                         //WUP-BASIC-MODE-3.2.3.2.2. STX에 대한 적절한 처리방법을 구현해야만 합니다.
                         SetStatus(BasicProtocolStatus.BASIC_PS_RCV_DATA, 10);
                         _nRcvMessageIndex = 0;
                         _ucCheckCode = 0;
                     }
-                    else if (ucData == 0x05)
+                    else if (ucData == c_ASCII_ENQ)
                     {
                         //WUP-BASIC-MODE-3.2.3.2.3	통신 오염 시 패킷을 버리고 재송신 요구에 긍정적인 응답(ACK)을 송신해야 합니다.
                         nAnswer = c_RcvAnswerCode_ACK;
                         _nRetryCounter = 0;
                     }
-                    else if (ucData == 0x03)
+                    else if (ucData == c_ASCII_ETX)
                     {
                         nAnswer = c_RcvAnswerCode_NAK;
                     }
-                    else if (ucData == 0x04)
+                    else if (ucData == c_ASCII_EOT)
                     {
                         // EOT from the peer ends its turn; if messages are waiting, this side
                         // takes the line at once with ENQ.
@@ -660,25 +660,25 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     break;
 
                 case BasicProtocolStatus.BASIC_PS_RCV_DATA:
-                    if (ucData == 0x3)
+                    if (ucData == c_ASCII_ETX)
                     {
                         //WUP-BASIC-MODE-3.2.3.2.4	ETX에 대한 적절한 처리방법
                         SetStatus(BasicProtocolStatus.BASIC_PS_RCV_BCC, 10);
 
                     }
-                    else if (ucData == 0x02)
+                    else if (ucData == c_ASCII_STX)
                     {
                         _nRcvMessageIndex = 0;
                         _ucCheckCode = 0;
                     }
-                    else if (ucData == 0x05)
+                    else if (ucData == c_ASCII_ENQ)
                     {
                         SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
                         //WUP-BASIC-MODE-3.2.3.2.3. 통신 오염 시 패킷을 버리고 재송신 요구에 긍정적인 응답(ACK) 송신.
                         nAnswer = c_RcvAnswerCode_ACK;
                         _nRetryCounter = 0;
                     }
-                    else if (ucData == 0x04)
+                    else if (ucData == c_ASCII_EOT)
                     {
                         SetStatus(BasicProtocolStatus.BASIC_PS_IDLE, 10);
                     }
@@ -693,7 +693,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                     }
                     // Every byte in this state but a restarting STX, including ETX, goes into the
                     // check code, which matches the sender's BCC covering payload and ETX.
-                    if (ucData != 0x02)
+                    if (ucData != c_ASCII_STX)
                     {
                         _ucCheckCode ^= ucData;
                     }
@@ -730,7 +730,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
             {
                 case BasicProtocolStatus.BASIC_PS_SND_ENQACK:
                     // WUP - BASIC - MODE - 3.2.3.1.5.3.긍정적인 응답(ACK)
-                    if (ucData == 0x06)
+                    if (ucData == c_ASCII_ACK)
                     {
                         byte[] tSndData = GetSendMessage();
                         SendMessage(tSndData);
@@ -739,7 +739,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         _nRetryCounter = 0;
                     }
                     // WUP - BASIC - MODE - 3.2.3.1.5.4.부정적 응답(NAK)
-                    else if (ucData == 0x15)
+                    else if (ucData == c_ASCII_NAK)
                     {
                         _nRetryCounter++;
                         if (_nRetryCounter <= c_RetryMax)
@@ -753,7 +753,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         }
                     }
                     // WUP - BASIC - MODE - 3.2.3.1.5.5.Client는 강제의 통신 개시(ENQ)에 응답하여 Setting 을 구현 필수.
-                    else if ((ucData == 0x05) && (_protocolMode != BasicProtocolMode.BASIC_MODE_HOST))
+                    else if ((ucData == c_ASCII_ENQ) && (_protocolMode != BasicProtocolMode.BASIC_MODE_HOST))
                     {
                         // 3.2.3.1.5.5. STX 대기 상태로 전환 후, 3.2.3.1.5. 송신 요구(ENQ)에 대하여, 긍정적인 응답(ACK)을 송신한다.
                         SetStatus(BasicProtocolStatus.BASIC_PS_RCV_STX, 10);
@@ -765,7 +765,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
 
                 case BasicProtocolStatus.BASIC_PS_SND_MSGACK:
                     // WUP-BASIC-MODE-3.2.3.1.5.3.긍정적인 응답(ACK)
-                    if (ucData == 0x06)
+                    if (ucData == c_ASCII_ACK)
                     {
                         //큐에 남은게 뭔가 있으면
                         if (_lstSndMessage.Count > 0)
@@ -781,7 +781,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         }
                     }
                     // WUP-BASIC-MODE-3.2.3.1.5.4.부정적 응답(NAK)
-                    else if (ucData == 0x15)
+                    else if (ucData == c_ASCII_NAK)
                     {
                         _nRetryCounter++;
                         if (_nRetryCounter <= c_RetryMax)
@@ -796,7 +796,7 @@ namespace MELDARIA.DRABETRO.PortController.Sample
                         }
                     }
                     // WUP-BASIC-MODE-3.2.3.1.5.3. 긍정적인 응답(ACK)
-                    else if (ucData == 0x04)
+                    else if (ucData == c_ASCII_EOT)
                     {
                         SetStatus(BasicProtocolStatus.BASIC_PS_IDLE, 10);
                     }

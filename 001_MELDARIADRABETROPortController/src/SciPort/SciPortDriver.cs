@@ -163,8 +163,8 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
 
                 _IsOpen = true;
 
-                // Status code 2 reports the port as open; ClosePort reports 0.
-                ProcessChangeStatus(2);
+                // Connect reports the port as open; ClosePort reports Close.
+                ProcessChangeStatus(PortStatusCode.c_PortStatus_Connect);
 
                 ret = true;
             }
@@ -202,7 +202,7 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
             try
             {
                 // 通信ステータスリスナを起動して通信回線断を通知する
-                ProcessChangeStatus(0);
+                ProcessChangeStatus(PortStatusCode.c_PortStatus_Close);
 
                 _serialPort.Close();
                 _serialPort.Dispose();
@@ -301,21 +301,21 @@ namespace MELDARIA.DRABETRO.PortController.SciPort
 
             try
             {
-                // Codes 256, 4096 and 8192 select break, DTR and RTS; any other code returns false
+                // The break, DTR and RTS bits select the line; any other code returns false
                 // without touching the port.
                 switch (nEventCode)
                 {
-                    case 256:	// ブレーク状態
+                    case PortStatusCode.c_PortStatus_SciBreakBit:	// ブレーク状態
                         _serialPort.BreakState = bStatus != 0;
                         ret = true;
 
                         break;
-                    case 4096:	// DTR(端末レディ)信号 信号線制御方を有効にする true=有効,false=無効
+                    case PortStatusCode.c_PortStatus_SciDtrCtrlBit:	// DTR(端末レディ)信号 信号線制御方を有効にする true=有効,false=無効
                         _serialPort.DtrEnable = (bStatus != 0);
                         ret = true;
 
                         break;
-                    case 8192:	// RTS(送信要求)信号 信号線制御方を有効にする true=有効,false=無効
+                    case PortStatusCode.c_PortStatus_SciRtsCtrlBit:	// RTS(送信要求)信号 信号線制御方を有効にする true=有効,false=無効
                         _serialPort.RtsEnable = (bStatus != 0);
                         ret = true;
 

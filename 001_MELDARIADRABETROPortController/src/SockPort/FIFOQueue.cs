@@ -30,8 +30,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                // A timeout of -1 waits for the lock indefinitely.
-                m_rwl.AcquireWriterLock(-1);
+                m_rwl.AcquireWriterLock(Timeout.Infinite);
 
                 m_aryBuffer = aryBuffer;
                 m_nReadPos = 0;
@@ -60,7 +59,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
             try
             {
-                m_rwl.AcquireReaderLock(-1);
+                m_rwl.AcquireReaderLock(Timeout.Infinite);
 
                 result = m_nDataCount;
             }
@@ -84,7 +83,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             try
             {
                 // Reading moves the read position and count, so it takes the writer lock.
-                m_rwl.AcquireWriterLock(-1);
+                m_rwl.AcquireWriterLock(Timeout.Infinite);
 
                 if (m_aryBuffer == null)
                 {
@@ -115,7 +114,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                m_rwl.AcquireWriterLock(-1);
+                m_rwl.AcquireWriterLock(Timeout.Infinite);
 
                 if (m_aryBuffer == null)
                 {
@@ -171,7 +170,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                m_rwl.AcquireWriterLock(-1);
+                m_rwl.AcquireWriterLock(Timeout.Infinite);
 
                 if (m_aryBuffer == null)
                 {
@@ -225,7 +224,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         {
             try
             {
-                m_rwl.AcquireWriterLock(-1);
+                m_rwl.AcquireWriterLock(Timeout.Infinite);
 
                 // Only the indices are reset; the old bytes stay in the array and are overwritten
                 // later.
