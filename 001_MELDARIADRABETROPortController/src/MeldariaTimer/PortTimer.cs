@@ -155,7 +155,7 @@ namespace MELDARIA.DRABETRO.PortController.MeldariaTimer
         public bool SetTimer(int nTimerID, int nTimerCnt, bool bRestart)
         {
             // This overload always repeats.
-            return SetTimer(nTimerID, nTimerCnt, bRestart, (bool) true);
+            return SetTimer(nTimerID, nTimerCnt, bRestart, true);
         }
 
         public bool ResetTimer(int nTimerID)

@@ -20,13 +20,13 @@ namespace MELDARIA.DRABETRO.PortController.Sample
         {
             try
             {
-                var builder = new SciPortConfig();
-                builder.PortName = strPortName;
+                var portConfig = new SciPortConfig();
+                portConfig.PortName = strPortName;
                 if (portController == null)
                 {
                     portController = new PortController();
                 }
-                this.CreatePort(builder, portController, portProtocol);
+                this.CreatePort(portConfig, portController, portProtocol);
             }
             catch (System.Exception)
             {

@@ -28,17 +28,17 @@ namespace MELDARIA.DRABETRO.PortController.Sample
 
             try
             {
-                var builder = new SocketPortConfig();
-                builder.PortType = SocketPortConfig.SocketPortType.SocketPort_MULTICAST;
-                builder.ServerPortNumber = portNumber;
-                builder.ClientEndPoint.Address = IPAddress.Parse(strMultiCastAddress);
-                builder.ClientEndPoint.Port = builder.ServerPortNumber;
+                var portConfig = new SocketPortConfig();
+                portConfig.PortType = SocketPortConfig.SocketPortType.SocketPort_MULTICAST;
+                portConfig.ServerPortNumber = portNumber;
+                portConfig.ClientEndPoint.Address = IPAddress.Parse(strMultiCastAddress);
+                portConfig.ClientEndPoint.Port = portConfig.ServerPortNumber;
 
                 if (portController == null)
                 {
                     portController = new PortController();
                 }
-                CreatePort(builder, portController, portProtocol);
+                CreatePort(portConfig, portController, portProtocol);
             }
             catch (System.Exception)
             {

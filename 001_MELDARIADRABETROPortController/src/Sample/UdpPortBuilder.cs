@@ -29,17 +29,17 @@ namespace MELDARIA.DRABETRO.PortController.Sample
 
             try
             {
-                var builder = new SocketPortConfig();
-                builder.PortType = SocketPortConfig.SocketPortType.SocketPort_UDP;
-                builder.ServerPortNumber = portNumber;
-                builder.ClientEndPoint.Address = IPAddress.Parse(strIpAddress);
-                builder.ClientEndPoint.Port = builder.ServerPortNumber;
+                var portConfig = new SocketPortConfig();
+                portConfig.PortType = SocketPortConfig.SocketPortType.SocketPort_UDP;
+                portConfig.ServerPortNumber = portNumber;
+                portConfig.ClientEndPoint.Address = IPAddress.Parse(strIpAddress);
+                portConfig.ClientEndPoint.Port = portConfig.ServerPortNumber;
 
                 if (portController == null)
                 {
                     portController = new PortController();
                 }
-                CreatePort(builder, portController, portProtocol);
+                CreatePort(portConfig, portController, portProtocol);
             }
             catch (System.Exception)
             {

@@ -27,8 +27,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             _PortType = SocketPortType.SocketPort_TcpClient;
             _strPortTitle = "TCPクライアント";
 
-            IPAddress strTargetIP = IPAddress.Parse(c_strDefaultTargetIP);
-            _tClientEndPoint = new IPEndPoint(strTargetIP, c_DefaultPortNo);
+            IPAddress targetIP = IPAddress.Parse(c_strDefaultTargetIP);
+            _tClientEndPoint = new IPEndPoint(targetIP, c_DefaultPortNo);
             _tLocalEndPoint = null;
             _nServerPortNumber = c_DefaultPortNo;
         }

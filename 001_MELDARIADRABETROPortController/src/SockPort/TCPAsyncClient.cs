@@ -131,7 +131,6 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         /// <param name="ar"></param>
         protected void OnConnect(IAsyncResult ar)
         {
-            var pClient = this;
             Socket _sock = null;
             Boolean bConnected = false;
             try
@@ -175,7 +174,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
                 // Called on both success and failure, with bConnected set to tell them apart.
                 if (this.ProcessConnect != null)
-                    this.ProcessConnect(pClient, bConnected);
+                    this.ProcessConnect(this, bConnected);
 			}
 		}
         #endregion
@@ -245,7 +244,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             try
             {
                 Socket s = ar.AsyncState as Socket;
-			    Int32 n = s.EndSend(ar);
+			    s.EndSend(ar);
 
 				if(this.ProcessSend != null)
 					this.ProcessSend(this);
@@ -342,7 +341,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             this.ProcessConnect = dlgProcessConnect;
             this.m_sock = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             
-            return this.m_sock.BeginConnect(sHostAddress, nPortNo, new AsyncCallback(this.OnConnect), this.m_sock as object);
+            return this.m_sock.BeginConnect(sHostAddress, nPortNo, new AsyncCallback(this.OnConnect), this.m_sock);
         }
         /// <summary>
         /// 비동기식 접속 시도
@@ -363,7 +362,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 this.m_sock.Bind(localIpEndPoint);
             }
 
-			return this.m_sock.BeginConnect(ipEndPoint, new AsyncCallback(this.OnConnect), this.m_sock as object);
+			return this.m_sock.BeginConnect(ipEndPoint, new AsyncCallback(this.OnConnect), this.m_sock);
 		}
 		public IAsyncResult BeginConnect(IPEndPoint ipEndPoint, Action<TCPAsyncClient, Boolean> dlgProcessConnect)
 		{
@@ -501,7 +500,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                     if (this.m_sock != null && pPacket != null)
                     {
                         this.m_sock.BeginSend(pPacket, 0, pPacket.Length, SocketFlags.None,
-                            new AsyncCallback(this.OnSend), this.m_sock as object);
+                            new AsyncCallback(this.OnSend), this.m_sock);
                         eResult = ThreadController.THREAD_PROCESS_RESULT.TPR_WAIT_NEXT;
                     }
                 }

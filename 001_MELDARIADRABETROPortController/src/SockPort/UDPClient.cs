@@ -259,9 +259,9 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 {
                     // Blocks until a datagram arrives and overwrites m_ipRcvEndPoint with the
                     // sender's address.
-                    var dwReadBytes = m_sock.Receive(ref this.m_ipRcvEndPoint);
+                    var readBytes = m_sock.Receive(ref this.m_ipRcvEndPoint);
 
-                    if (dwReadBytes == null || dwReadBytes.Length == 0)
+                    if (readBytes == null || readBytes.Length == 0)
                     {	/// 切断
                         this.Close();
                         ret = ThreadController.THREAD_PROCESS_RESULT.TPR_BREAK;
@@ -270,7 +270,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                     {
                         if (this.ProcessReceive != null)
                         {
-                            this.ProcessReceive(this, dwReadBytes);
+                            this.ProcessReceive(this, readBytes);
 
                             // With no handler set, the previous result still stands, so the loop
                             // continues and the data is discarded.
@@ -476,8 +476,6 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                         temp.DropMulticastGroup(m_ipRcvEndPoint.Address);
                     }
 
-                    // An adopted socket has no receive end point.
-                    var point = this.m_ipRcvEndPoint?.Port;
                     this.m_ipRcvEndPoint = null;
                     this.m_sock = null;
 
