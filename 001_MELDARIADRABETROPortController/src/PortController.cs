@@ -416,10 +416,10 @@ namespace MELDARIA.DRABETRO.PortController
             return DateTime.Now.ToString("(HH:mm:ss.fff) ");
         }
 
-        protected static string GetHeaderText(PortDirection eDirction)
+        protected static string GetHeaderText(PortDirection eDirection)
         {
             string strHeaderText = GetTimeHeaderText();
-            switch (eDirction)
+            switch (eDirection)
             {
                 case PortDirection.PORT_DIRECT_RECEIVE: strHeaderText += "Rcv: "; break;
                 case PortDirection.PORT_DIRECT_SEND: strHeaderText += "Snd: "; break;
@@ -435,7 +435,7 @@ namespace MELDARIA.DRABETRO.PortController
 
         /// <summary>
         /// Called back by the driver through AttachGetNewClientID. Hands out increasing IDs,
-        /// skipping any that IsConttainClientID reports as taken.
+        /// skipping any that IsContainClientID reports as taken.
         /// </summary>
         internal Int32 GetNewClientID(MELDARIA.DRABETRO.PortController.SockPort.TCPAsyncClient pClient)
         {
@@ -448,7 +448,7 @@ namespace MELDARIA.DRABETRO.PortController
                 {
                     this._idClientMax = 0;
                 }
-                if (!this.IsConttainClientID(idClient, pClient))
+                if (!this.IsContainClientID(idClient, pClient))
                 {
                     bExit = true;
                 }
@@ -510,7 +510,7 @@ namespace MELDARIA.DRABETRO.PortController
         /// <summary>
         /// An ID also counts as taken when an existing client's driver already owns pClient.
         /// </summary>
-        protected Boolean IsConttainClientID(Int32 idClient, MELDARIA.DRABETRO.PortController.SockPort.TCPAsyncClient pClient)
+        protected Boolean IsContainClientID(Int32 idClient, MELDARIA.DRABETRO.PortController.SockPort.TCPAsyncClient pClient)
         {
             Boolean bRst = false;
             if (this._listClientPort.Count > 0)
@@ -1061,9 +1061,9 @@ namespace MELDARIA.DRABETRO.PortController
         #endregion
 
         //! Static Functions
-        public static string GetTimeText(PortDirection eDirction, byte[] tMessage)
+        public static string GetTimeText(PortDirection eDirection, byte[] tMessage)
         {
-            string strResult = GetHeaderText(eDirction);
+            string strResult = GetHeaderText(eDirection);
             if (strResult.Length != 0)
             {
                 // Decodes as ASCII, so bytes above 0x7F appear as '?'.
@@ -1072,9 +1072,9 @@ namespace MELDARIA.DRABETRO.PortController
             return strResult;
         }
 
-        public static string GetTimeText(PortDirection eDirction, string strMessage)
+        public static string GetTimeText(PortDirection eDirection, string strMessage)
         {
-            string strResult = GetHeaderText(eDirction);
+            string strResult = GetHeaderText(eDirection);
             if (strResult.Length != 0)
             {
                 strResult += strMessage + "\r\n";
@@ -1082,9 +1082,9 @@ namespace MELDARIA.DRABETRO.PortController
             return strResult;
         }
 
-        public static string GetTimeBinaryText(PortDirection eDirction, byte[] tMessage)
+        public static string GetTimeBinaryText(PortDirection eDirection, byte[] tMessage)
         {
-            string strResult = GetHeaderText(eDirction);
+            string strResult = GetHeaderText(eDirection);
             if (strResult.Length != 0)
             {
                 // Example: {0x01,0xAB} gives "01-AB".

@@ -15,7 +15,7 @@ namespace MELDARIA.DRABETRO.PortController
 
         protected Thread _Thread;                   //! thread handle
         protected ManualResetEvent _EventWait;
-        protected ThreadProcess _thredProcess;
+        protected ThreadProcess _threadProcess;
 
         //! construction/destruction
         public ThreadController()
@@ -24,7 +24,7 @@ namespace MELDARIA.DRABETRO.PortController
             IsLoopThread = false;
             _Thread = null;
             _EventWait = null;
-            _thredProcess = null;
+            _threadProcess = null;
         }
 
         public ThreadController(int idThread, ThreadProcess threadProcess,
@@ -40,7 +40,7 @@ namespace MELDARIA.DRABETRO.PortController
         /// </summary>
         private void ThreadLoopProcess()
         {
-            if (_thredProcess == null)
+            if (_threadProcess == null)
                 return;
             try
             {
@@ -51,7 +51,7 @@ namespace MELDARIA.DRABETRO.PortController
                         this._EventWait.WaitOne();
                         this._EventWait.Reset();
                     }
-                    THREAD_PROCESS_RESULT tResult = _thredProcess(ID);
+                    THREAD_PROCESS_RESULT tResult = _threadProcess(ID);
                     switch (tResult)
                     {
                         case THREAD_PROCESS_RESULT.TPR_CONTINUE:
@@ -91,7 +91,7 @@ namespace MELDARIA.DRABETRO.PortController
                 return bRst;
             }
             ID = idThread;
-            _thredProcess = threadProcess;
+            _threadProcess = threadProcess;
             try
             {
                 this.IsLoopThread = false;
@@ -122,7 +122,7 @@ namespace MELDARIA.DRABETRO.PortController
                 this._Thread = null;
                 _EventWait?.Dispose();
                 _EventWait = null;
-                _thredProcess = null;
+                _threadProcess = null;
                 bRst = true;
             }
             catch (Exception e) { bRst = false; }
@@ -136,7 +136,7 @@ namespace MELDARIA.DRABETRO.PortController
         public bool StartThread()
         {
             bool bRst = false;
-            if (_thredProcess == null)
+            if (_threadProcess == null)
             {
                 return bRst;
             }

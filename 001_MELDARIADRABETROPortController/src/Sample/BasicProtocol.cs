@@ -441,18 +441,18 @@ namespace MELDARIA.DRABETRO.PortController.Sample
 
             // Handled frames are collected and removed after the loop because a List cannot be
             // changed while it is being enumerated.
-            List<byte[]> tDelette = new List<byte[]>();
+            List<byte[]> tDelete = new List<byte[]>();
 
             foreach (byte[] tMessage in _lstRcvMessage)
             {
                 if (ProcessReceiveMessage(tMessage))
                 {
                     bRcvMessage = true;
-                    tDelette.Add(tMessage);
+                    tDelete.Add(tMessage);
                 }
             }
 
-            foreach (byte[] tMessage in tDelette)
+            foreach (byte[] tMessage in tDelete)
             {
                 _lstRcvMessage.Remove(tMessage);
             }

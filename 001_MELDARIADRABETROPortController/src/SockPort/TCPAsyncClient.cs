@@ -35,9 +35,9 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
 		// 쓰레드 정의
 		private List<ThreadController>		m_listThread = null;
-		private const Int32 c_idTreadReceive	= 0;
-		private const Int32 c_idTreadSend		= 1;
-		private const Int32 c_idTreadMAX		= 2;
+		private const Int32 c_idThreadReceive	= 0;
+		private const Int32 c_idThreadSend		= 1;
+		private const Int32 c_idThreadMAX		= 2;
 
         public TCPAsyncClient(Action<TCPAsyncClient> dlgProcessClose)
         {
@@ -253,7 +253,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 // next one.
                 if (m_sendQueue.Count > 0)
                 {
-                    SetThreadEvent(c_idTreadSend);
+                    SetThreadEvent(c_idThreadSend);
                 }
             }
             catch(System.Net.Sockets.SocketException)
@@ -391,7 +391,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
 			m_aryRcvBuffer = new byte[m_sizeReceiveBuffer];
 			m_sock.ReceiveTimeout = TCP_ReceiveTimeout;
-			StartThread(c_idTreadReceive);
+			StartThread(c_idThreadReceive);
 			return null;
 		}
 		internal ThreadController.THREAD_PROCESS_RESULT ThreadReceiveProcess(Int32 idThread)
@@ -476,8 +476,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 // dropped.
                 this.m_sendQueue.Add(buffer);
 
-                StartThread(c_idTreadSend);
-                SetThreadEvent(c_idTreadSend);
+                StartThread(c_idThreadSend);
+                SetThreadEvent(c_idThreadSend);
             }
             return null;
         }
@@ -514,14 +514,14 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         #endregion
         #region Thread
         /// <summary>
-        /// Thread indexes must match c_idTreadReceive and c_idTreadSend, because the threads are
+        /// Thread indexes must match c_idThreadReceive and c_idThreadSend, because the threads are
         /// looked up by list position.
         /// </summary>
         private bool CreateThread()
 		{
             m_listThread = new List<ThreadController>();
-            m_listThread.Add(new ThreadController(c_idTreadReceive, ThreadReceiveProcess, System.Threading.ThreadPriority.AboveNormal, false));
-            m_listThread.Add(new ThreadController(c_idTreadSend, ThreadSendProcess, System.Threading.ThreadPriority.AboveNormal, true));
+            m_listThread.Add(new ThreadController(c_idThreadReceive, ThreadReceiveProcess, System.Threading.ThreadPriority.AboveNormal, false));
+            m_listThread.Add(new ThreadController(c_idThreadSend, ThreadSendProcess, System.Threading.ThreadPriority.AboveNormal, true));
             return true;
         }
 		private bool DisposeThread()
@@ -568,7 +568,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 			var pThread = m_listThread[idThread];
 			if(pThread != null) 
 			{
-				if(idThread == c_idTreadSend)
+				if(idThread == c_idThreadSend)
 				{
 					m_sendQueue.Clear();
 				}
@@ -621,12 +621,12 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 		}
 		#endregion
 		#region Property Setting
-		public bool AttachProcessClose(Action<TCPAsyncClient> dlgProcessClos)
+		public bool AttachProcessClose(Action<TCPAsyncClient> dlgProcessClose)
 		{
 			Boolean	bRet = false;
 			try
 			{
-				this.ProcessClose = dlgProcessClos;
+				this.ProcessClose = dlgProcessClose;
 				bRet = true;
 			}
 			catch(Exception)

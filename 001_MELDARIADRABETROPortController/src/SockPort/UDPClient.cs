@@ -47,8 +47,8 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
         /// Indexed by thread ID, so each ID constant must equal its position in the list.
         /// </summary>
         private List<ThreadController> m_listThread;
-        private const int c_idTreadSend = 0;	/// スレッドID-送信
-        private const int c_idTreadMAX = 1;		/// スレッドMAX
+        private const int c_idThreadSend = 0;	/// スレッドID-送信
+        private const int c_idThreadMAX = 1;		/// スレッドMAX
 
         /// <summary>
         /// コンストラクタ
@@ -224,7 +224,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
                 // messages remain.
                 if (this.m_sendQueue.Count > 0)
                 {
-                    this.SetThreadEvent(c_idTreadSend);
+                    this.SetThreadEvent(c_idThreadSend);
                 }
             }
             catch (SocketException e)
@@ -333,9 +333,9 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
             this.m_listThread = new List< ThreadController >();
 
-            // Only the send thread exists, so c_idTreadSend is the only valid ID for StartThread,
+            // Only the send thread exists, so c_idThreadSend is the only valid ID for StartThread,
             // EndThread and SetThreadEvent.
-            this.m_listThread.Add(new ThreadController(c_idTreadSend, this.ThreadSendProcess, System.Threading.ThreadPriority.AboveNormal, true));
+            this.m_listThread.Add(new ThreadController(c_idThreadSend, this.ThreadSendProcess, System.Threading.ThreadPriority.AboveNormal, true));
 
             return true;
         }
@@ -418,7 +418,7 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
             if (item != null)
             {
                 /* ID クリア */
-                if (idThread == c_idTreadSend)
+                if (idThread == c_idThreadSend)
                 {
                     this.m_sendQueue.Clear();
                 }
@@ -570,9 +570,9 @@ namespace MELDARIA.DRABETRO.PortController.SockPort
 
                 // Starting is repeated on every send; the event wakes the worker to take the new
                 // message.
-                this.StartThread(c_idTreadSend);
+                this.StartThread(c_idThreadSend);
 
-                this.SetThreadEvent(c_idTreadSend);
+                this.SetThreadEvent(c_idThreadSend);
             }
 
             // Always null; completion is reported only through ProcessSend.

@@ -14,8 +14,8 @@ namespace BASE.UNUIT
 		bool		Connect(TargetDevice device);
 		bool		Disconnect();
 		bool		SendMessage(int idClient, byte[] message);
-        string      GetTimeText(PortController.PortDirection eDirction, byte[] message);
-        string      GetTimeText(PortController.PortDirection eDirction, string message);
+        string      GetTimeText(PortController.PortDirection eDirection, byte[] message);
+        string      GetTimeText(PortController.PortDirection eDirection, string message);
 		bool		IsConnected(int idClient = -1);
         bool        IsServerPort();
 		int			GetStatus();

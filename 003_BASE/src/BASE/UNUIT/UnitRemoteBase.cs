@@ -395,7 +395,7 @@ namespace BASE.UNUIT
 			return	(false);
 		}
 
-        public string GetTimeText(PortController.PortDirection eDirction, byte[] message)
+        public string GetTimeText(PortController.PortDirection eDirection, byte[] message)
         {
             string sTime = string.Empty;
 
@@ -405,7 +405,7 @@ namespace BASE.UNUIT
                 // empty string is returned.
                 if (_portCurrentController != null)
                 {
-                    sTime = PortController.GetTimeText(eDirction, message);
+                    sTime = PortController.GetTimeText(eDirection, message);
                 }
             }
             catch (Exception)
@@ -416,7 +416,7 @@ namespace BASE.UNUIT
             return sTime;
         }
 
-        public string GetTimeText(PortController.PortDirection eDirction, string message)
+        public string GetTimeText(PortController.PortDirection eDirection, string message)
         {
             string sTime = string.Empty;
 
@@ -424,7 +424,7 @@ namespace BASE.UNUIT
             {
                 if (_portCurrentController != null)
                 {
-                    sTime = PortController.GetTimeText(eDirction, message);
+                    sTime = PortController.GetTimeText(eDirection, message);
                 }
             }
             catch (Exception)
