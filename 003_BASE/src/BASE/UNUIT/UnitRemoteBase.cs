@@ -184,7 +184,7 @@ namespace BASE.UNUIT
                         portController.SendData(message);
                         // The monitor shows bytes decoded as ASCII, so binary payloads appear with
                         // non-ASCII bytes replaced.
-                        OnMonitoerComMessage(PortController.PortDirection.PORT_DIRECT_SEND, ASCIIEncoding.ASCII.GetString(message));
+                        OnMonitorComMessage(PortController.PortDirection.PORT_DIRECT_SEND, ASCIIEncoding.ASCII.GetString(message));
                         if (_queSendMessage.Count > 0)
                         {
                             OnSendMessageChecked(portController);
@@ -205,7 +205,7 @@ namespace BASE.UNUIT
             return;
         }
 
-        internal void OnMonitoerComMessage(PortController.PortDirection comDirect, String textMessage)
+        internal void OnMonitorComMessage(PortController.PortDirection comDirect, String textMessage)
         {
             try
             {

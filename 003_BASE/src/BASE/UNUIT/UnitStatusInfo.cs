@@ -4,9 +4,9 @@ using System.Windows.Media;
 
 namespace BASE.UNUIT
 {
-	public class UnitStatsuInfo
+	public class UnitStatusInfo
 	{
-		public UnitStatsuInfo( String text, System.Windows.Media.SolidColorBrush color )
+		public UnitStatusInfo( String text, System.Windows.Media.SolidColorBrush color )
 		{
 			Text = text;
 			Color = color;
@@ -39,7 +39,7 @@ namespace BASE.UNUIT
 		protected static readonly string c_stringCtrlButtonText_Connect = "接続";
 		protected static readonly string c_stringCtrlButtonText_Wait = "待受開始";
 		protected static readonly string c_stringCtrlButtonText_Break = "切断";
-		protected System.Collections.Generic.Dictionary<int, UnitStatsuInfo> _dicUnitStatus;
+		protected System.Collections.Generic.Dictionary<int, UnitStatusInfo> _dicUnitStatus;
 		protected int _unitStatus;
 		protected String _title;
 		protected string _portType;
@@ -56,11 +56,11 @@ namespace BASE.UNUIT
 
 			// Key -1 holds the fallback entry. The getters below never look it up; they only ever
 			// read keys 0 and 2.
-			_dicUnitStatus = new System.Collections.Generic.Dictionary<int, UnitStatsuInfo>()
-				{ { 0, new UnitStatsuInfo( c_stringUnitStatusText_Close, Brushes.Gray ) }, 
-				{ 1, new UnitStatsuInfo( c_stringUnitStatusText_Wait, Brushes.Gray ) }, 
-				{ 2, new UnitStatsuInfo( c_stringUnitStatusText_Connect, Brushes.Blue ) },
-				{ c_nUnitStatusKey_Else, new UnitStatsuInfo( c_stringUnitStatusText_Else, Brushes.Gray ) } };
+			_dicUnitStatus = new System.Collections.Generic.Dictionary<int, UnitStatusInfo>()
+				{ { 0, new UnitStatusInfo( c_stringUnitStatusText_Close, Brushes.Gray ) }, 
+				{ 1, new UnitStatusInfo( c_stringUnitStatusText_Wait, Brushes.Gray ) }, 
+				{ 2, new UnitStatusInfo( c_stringUnitStatusText_Connect, Brushes.Blue ) },
+				{ c_nUnitStatusKey_Else, new UnitStatusInfo( c_stringUnitStatusText_Else, Brushes.Gray ) } };
 			// Has no effect here, because _unitStatus already starts at 0 and SetUnitStatus only
 			// acts on a change. No notification is raised from the constructor.
 			SetUnitStatus( 0 );
