@@ -57,13 +57,13 @@ namespace BASE.UNUIT
 			// Key -1 holds the fallback entry. The getters below never look it up; they only ever
 			// read keys 0 and 2.
 			_dicUnitStatus = new System.Collections.Generic.Dictionary<int, UnitStatusInfo>()
-				{ { 0, new UnitStatusInfo( c_stringUnitStatusText_Close, Brushes.Gray ) }, 
-				{ 1, new UnitStatusInfo( c_stringUnitStatusText_Wait, Brushes.Gray ) }, 
-				{ 2, new UnitStatusInfo( c_stringUnitStatusText_Connect, Brushes.Blue ) },
+				{ { UnitBase.c_PortStatus_Close, new UnitStatusInfo( c_stringUnitStatusText_Close, Brushes.Gray ) }, 
+				{ UnitBase.c_PortStatus_Wait, new UnitStatusInfo( c_stringUnitStatusText_Wait, Brushes.Gray ) }, 
+				{ UnitBase.c_PortStatus_Connect, new UnitStatusInfo( c_stringUnitStatusText_Connect, Brushes.Blue ) },
 				{ c_nUnitStatusKey_Else, new UnitStatusInfo( c_stringUnitStatusText_Else, Brushes.Gray ) } };
 			// Has no effect here, because _unitStatus already starts at 0 and SetUnitStatus only
 			// acts on a change. No notification is raised from the constructor.
-			SetUnitStatus( 0 );
+			SetUnitStatus( UnitBase.c_PortStatus_Close );
 		}
 
 		public bool Initialize( string type, string title )
@@ -119,33 +119,33 @@ namespace BASE.UNUIT
 		protected virtual string GetUnitStatusText()
 		{
 			string result = ( "" );
-			if ( _unitStatus == 2 )
+			if ( _unitStatus == UnitBase.c_PortStatus_Connect )
 			{
 				result = ( _dicUnitStatus[_unitStatus].Text );
 			}
 			else
 			{
-				result = ( _dicUnitStatus[0].Text );
+				result = ( _dicUnitStatus[UnitBase.c_PortStatus_Close].Text );
 			}
 			return result;
 		}
 		protected virtual SolidColorBrush GetUnitStatusColor()
 		{
 			SolidColorBrush result = Brushes.Gray;
-			if ( _unitStatus == 2 )
+			if ( _unitStatus == UnitBase.c_PortStatus_Connect )
 			{
 				result = ( _dicUnitStatus[_unitStatus].Color );
 			}
 			else
 			{
-				result = ( _dicUnitStatus[0].Color );
+				result = ( _dicUnitStatus[UnitBase.c_PortStatus_Close].Color );
 			}
 			return result;
 		}
 		protected virtual string GetCtrolButtonText()
 		{
 			string result = c_stringCtrlButtonText_Connect;
-			if ( _unitStatus == 2 )
+			if ( _unitStatus == UnitBase.c_PortStatus_Connect )
 			{
 				result = c_stringCtrlButtonText_Break;
 			}
@@ -250,7 +250,7 @@ namespace BASE.UNUIT
 			get
 			{
 				bool result = false;
-				if ( _unitStatus == 0 )
+				if ( _unitStatus == UnitBase.c_PortStatus_Close )
 				{
 					result = true;
 				}

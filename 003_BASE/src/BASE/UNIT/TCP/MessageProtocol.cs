@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using BASE.UNUIT;
+using UnitBase.BASE.UNUIT;
 
 namespace BASE.UNIT.TCP
 {
@@ -183,7 +184,7 @@ namespace BASE.UNIT.TCP
 				}
 
 				//Add
-				arrayAsciiData[index++] = (byte)( data2 );
+				arrayAsciiData[index++] = data2;
 
 				// Shifting moves the low nibble into the high position for the second pass; the
 				// byte variable drops the bits shifted out.
@@ -206,14 +207,14 @@ namespace BASE.UNIT.TCP
 			data = ConvertAsciiToBin_4Bit( ucAsciiHigh );
 			if ( data > 0x0F )
 			{
-				return (ushort)0xFFFF;
+				return 0xFFFF;
 			}
 			ret = (ushort)( data << 4 );
 
 			data = ConvertAsciiToBin_4Bit( ucAsciiLow );
 			if ( data > 0x0F )
 			{
-				return (ushort)0xFFFF;
+				return 0xFFFF;
 			}
 
 			ret |= data;
@@ -557,19 +558,19 @@ namespace BASE.UNIT.TCP
 					// send only CR or only LF.
 					switch ( Type )
 					{
-						case 0:
-						case 1:
-						case 2:
+						case UnitConfigData.c_typeMsg_TextCrLf:
+						case UnitConfigData.c_typeMsg_TextCr:
+						case UnitConfigData.c_typeMsg_TextLf:
 							messageTmp = GetReceiveMessageTextCrLf( arrayReceiveData, index, out lengthGetRcvData, out lengthGetCrLfData );
 							break;
-						case 3:
+						case UnitConfigData.c_typeMsg_TextOnly:
 							// Types 3 and 4 use the whole chunk in one pass, so the loop runs only
 							// once.
 							messageTmp = GetReceiveMessageTextOnly( arrayReceiveData );
 							lengthGetRcvData = messageTmp.Length;
 							lengthGetCrLfData = 0;
 							break;
-						case 4:
+						case UnitConfigData.c_typeMsg_BinaryOnly:
 							messageTmp = GetReceiveMessageBinaryOnly( arrayReceiveData );
 							lengthGetRcvData = messageTmp.Length;
 							lengthGetCrLfData = 0;
@@ -613,23 +614,23 @@ namespace BASE.UNIT.TCP
 			{
 				switch ( Type )
 				{
-					case 0:
+					case UnitConfigData.c_typeMsg_TextCrLf:
 						rtSendData = GetSendMessageTextCrLf( arraySendData );
 						break;
 
-					case 1:
+					case UnitConfigData.c_typeMsg_TextCr:
 						rtSendData = GetSendMessageTextCr( arraySendData );
 						break;
 
-					case 2:
+					case UnitConfigData.c_typeMsg_TextLf:
 						rtSendData = GetSendMessageTextLf( arraySendData );
 						break;
 
-					case 3:
+					case UnitConfigData.c_typeMsg_TextOnly:
 						rtSendData = GetSendMessageTextOnly( arraySendData );
 						break;
 
-					case 4:
+					case UnitConfigData.c_typeMsg_BinaryOnly:
 						rtSendData = GetSendMessageBinaryOnly( arraySendData );
 						break;
 
