@@ -62,7 +62,7 @@ namespace BASE.UNUIT
         protected override int ProcessPortStatusChanged(PortController portController,
                                                         int status)
         {
-            int clientID = -1;
+            int clientID = (int)PortController.PortControllerId.ID_DEFAULT;
             try
             {
                 if (portController == _portInfo.portController)
@@ -79,12 +79,11 @@ namespace BASE.UNUIT
                     // Throws if Initialize never set the panel; the catch then turns it into a
                     // return of -1.
                     _statusPanel.SetUnitStatus(status);
-                    string procTime = DateTime.Now.ToLongTimeString() + " [UnitRemoteClient::ProcessPortStatusChanged] ";
                 }
             }
             catch (Exception)
             {
-                clientID = -1;
+                clientID = (int)PortController.PortControllerId.ID_DEFAULT;
             }
 
             return (clientID);
@@ -97,19 +96,18 @@ namespace BASE.UNUIT
         protected override int ProcessPortDataReceived(PortController portController,
                                              byte[] message)
         {
-            int clientID = -1;
+            int clientID = (int)PortController.PortControllerId.ID_DEFAULT;
             try
             {
                 if (portController == _portInfo.portController)
                 {
                     clientID = _portInfo.ClientID;
                     ProcessReceivedMessage(message);
-                    string procTime = DateTime.Now.ToLongTimeString() + " [UnitRemoteClient::ProcessPortDataReceived] ";
                 }
             }
             catch (Exception)
             {
-                clientID = -1;
+                clientID = (int)PortController.PortControllerId.ID_DEFAULT;
             }
 
             return (clientID);
@@ -121,7 +119,7 @@ namespace BASE.UNUIT
         /// </summary>
         protected override void ProcessTimeout(UInt32 counterTimer)
         {
-            if (this.IsConnected(-1))
+            if (this.IsConnected((int)PortController.PortControllerId.ID_DEFAULT))
             {
                 _counterActiveTimer++;
                 if (_counterActiveTimer >= TIMEOUT_ACTIVE)
@@ -138,7 +136,7 @@ namespace BASE.UNUIT
         /// </summary>
         protected void OnConnectButton_Clicked()
         {
-            if(IsCloseing)
+            if(IsClosing)
             {
                 ConnectPort();
                 return;
@@ -151,7 +149,7 @@ namespace BASE.UNUIT
         /// Reads the state shown on the panel rather than _status, so the button follows what the
         /// user sees.
         /// </summary>
-        public bool IsCloseing
+        public bool IsClosing
         {
             get
             {
