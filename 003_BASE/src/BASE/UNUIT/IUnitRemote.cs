@@ -16,7 +16,7 @@ namespace BASE.UNUIT
 		bool		SendMessage(int idClient, byte[] message);
         string      GetTimeText(PortController.PortDirection eDirection, byte[] message);
         string      GetTimeText(PortController.PortDirection eDirection, string message);
-		bool		IsConnected(int idClient = -1);
+		bool		IsConnected(int idClient = (int)PortController.PortControllerId.ID_DEFAULT);
         bool        IsServerPort();
 		int			GetStatus();
 		string		GetPortTypeName();

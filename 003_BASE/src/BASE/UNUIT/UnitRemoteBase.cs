@@ -439,7 +439,7 @@ namespace BASE.UNUIT
         /// The base ignores idClient and reports the single unit status; servers may override per
         /// client.
         /// </summary>
-        public virtual bool IsConnected(int idClient = -1)
+        public virtual bool IsConnected(int idClient = (int)PortController.PortControllerId.ID_DEFAULT)
 		{
             bool isConnected = false;
             if (_status == c_PortStatus_Connect)
