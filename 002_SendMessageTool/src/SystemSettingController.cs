@@ -266,8 +266,7 @@ namespace SendMessageTool
                 _pathSettingFileName = string.Empty;
                 _strToolTitle = c_strDefaultTitle;
                 _strUnitDllFileName = c_strDefaultDllFileName;
-                // This is the same literal as c_strDefaultMessageType.
-                _strMessageType = "Text_CrLf";
+                _strMessageType = c_strDefaultMessageType;
                 _strTargetIpAddr = c_strDefaultTargetIP;
                 _strTargetPortNo = c_strDefaultTargetPortNo;
                 _strUserName = string.Empty;
@@ -1045,7 +1044,7 @@ namespace SendMessageTool
 			string retMessage = strReceivedMessage;
 			if (string.IsNullOrEmpty(typeMessage) == false)
 			{
-				if (typeMessage.Equals("Binary_Only"))
+				if (typeMessage.Equals(UnitBase.BASE.UNUIT.UnitConfigData.c_strMsgType_BinaryOnly))
 				{ // Message Typeがバイナリの場合は、大文字に変換する
 					// ToUpper uses the current culture.
 					retMessage = retMessage.ToUpper();

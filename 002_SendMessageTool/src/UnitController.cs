@@ -35,7 +35,7 @@ namespace SendMessageTool
             get
             {
                 bool isCloseing = false;
-                if (_status.GetUnitStatus() == 0)
+                if (_status.GetUnitStatus() == UnitRemoteBase.c_PortStatus_Close)
                 {
                     isCloseing = true;
                 }
@@ -51,7 +51,7 @@ namespace SendMessageTool
             get
             {
                 bool isConnected = false;
-                if (_status.GetUnitStatus() == 2)
+                if (_status.GetUnitStatus() == UnitRemoteBase.c_PortStatus_Connect)
                 {
                     isConnected = true;
                 }
@@ -150,7 +150,7 @@ namespace SendMessageTool
                     {
                         // CreateUnit is an instance method, so the class needs a public
                         // parameterless constructor.
-                        object responseObject = (object)Activator.CreateInstance(cls);
+                        object responseObject = Activator.CreateInstance(cls);
                         // The exact parameter types (string, Grid) select the overload. Any other
                         // signature makes GetMethod return null, and the call throws into the
                         // catch.
@@ -358,10 +358,10 @@ namespace SendMessageTool
             // on-connect reaction again.
             switch (nUnitStatus)
             {
-                case 0:
+                case UnitRemoteBase.c_PortStatus_Close:
                     _controllerEvent.SetEnableEvent(false);
                     break;
-                case 2:
+                case UnitRemoteBase.c_PortStatus_Connect:
                     _controllerEvent.SetEnableEvent(true);
                     _controllerEvent.ProcessOnConnectedEvent();
                     break;

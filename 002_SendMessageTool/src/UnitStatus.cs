@@ -28,7 +28,7 @@ namespace SendMessageTool
             _textListMessage = string.Empty;
             // The field already starts at 0, so this call changes nothing and raises no
             // notification. EnablePanel keeps its ScheduleSendStatus default.
-            SetUnitStatus(0);
+            SetUnitStatus(PortStatusCode.c_PortStatus_Close);
         }
         #region INotifyPropertyChanged
         public void NotifyPropertyChanged(string PropertyName)
@@ -74,7 +74,7 @@ namespace SendMessageTool
             get
             {
                 bool isConnected = false;
-                if (_unitStatus == 2)
+                if (_unitStatus == PortStatusCode.c_PortStatus_Connect)
                 {
                     isConnected = true;
                 }
