@@ -20,7 +20,7 @@ namespace SendMessageTool.Tests
         public CtrlEventData GetOnReceivedEvent(byte[] message) { return _settings.GetOnReceivedEvent(message); }
         public bool SendMessage(int index)
         {
-            return SendMessage(_settings.listSengMsgButton.Find(b => b.nIndex == index).listSendMessage);
+            return SendMessage(_settings.listSendMsgButton.Find(b => b.nIndex == index).listSendMessage);
         }
         public bool SendMessage(List<string> listSendMessage)
         {

@@ -17,7 +17,7 @@ namespace SendMessageTool.Tests
             Assert.Equal("127.0.0.1", data.strTargetIpAddr);
             Assert.Equal(2, data.infoCtrlButtonAreaSize.nRowSize);
             Assert.Equal(3, data.infoCtrlButtonAreaSize.nColumnSize);
-            Assert.Equal(new[] { "STATUS" }, data.listSengMsgButton.Find(b => b.nIndex == 1).listSendMessage);
+            Assert.Equal(new[] { "STATUS" }, data.listSendMsgButton.Find(b => b.nIndex == 1).listSendMessage);
             Assert.Equal(0, data.GetOnConnectedEvent().nCtrlButtonNo);
             Assert.Equal(0, data.GetOnClickedEvent(2).nCtrlTimerNo);
             Assert.Equal(new[] { "TIMER" }, data.GetOnTimerEvent(0).listSendMessage);
@@ -32,8 +32,8 @@ namespace SendMessageTool.Tests
             SystemSettingController controller = new SystemSettingController();
             SystemSettings written = controller.ReadSettingFile("SystemSetting.xml");
             written.infoCtrlButtonAreaSize.nRowSize = 4;
-            written.listSengMsgButton[1].strButtonTitle = "Query";
-            written.listSengMsgButton[1].listSendMessage[0] = "QUERY";
+            written.listSendMsgButton[1].strButtonTitle = "Query";
+            written.listSendMsgButton[1].listSendMessage[0] = "QUERY";
             written.listScheduleEvent[0].listEvent[1].nWaitTime = 7;
             written.listScheduleEvent[0].listEvent[1].listSendMessage[0] = "STEPX";
 
@@ -41,9 +41,9 @@ namespace SendMessageTool.Tests
             Assert.True(read.SetSettingData(written.GetSettingData()));
             Assert.Equal(4, read.infoCtrlButtonAreaSize.nRowSize);
             Assert.Equal(3, read.infoCtrlButtonAreaSize.nColumnSize);
-            Assert.Equal(1, read.listSengMsgButton[1].nIndex);
-            Assert.Equal("Query", read.listSengMsgButton[1].strButtonTitle);
-            Assert.Equal(new[] { "QUERY" }, read.listSengMsgButton[1].listSendMessage);
+            Assert.Equal(1, read.listSendMsgButton[1].nIndex);
+            Assert.Equal("Query", read.listSendMsgButton[1].strButtonTitle);
+            Assert.Equal(new[] { "QUERY" }, read.listSendMsgButton[1].listSendMessage);
             Assert.Equal(1000, read.GetOnClickedEvent(2).nSetTimerValue);
             Assert.Equal(7, read.GetScheduleEvent(0, 1).nWaitTime);
             Assert.Equal(new[] { "STEPX" }, read.GetScheduleEvent(0, 1).listSendMessage);

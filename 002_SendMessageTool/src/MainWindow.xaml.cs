@@ -56,7 +56,7 @@ namespace SendMessageTool
             // Button作成
             int nRowSize = data.infoCtrlButtonAreaSize.nRowSize;
             int nColumnSize = data.infoCtrlButtonAreaSize.nColumnSize;
-            List<SendMsgSettingData> listSendButton = data.listSengMsgButton;
+            List<SendMsgSettingData> listSendButton = data.listSendMsgButton;
             _listSndButton = new SendMsgButtonList();
             _listSndButton.CreateButton(gridSndButton, nRowSize, nColumnSize, listSendButton, btnSendMsg_Click);
 

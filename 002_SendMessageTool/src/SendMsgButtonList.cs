@@ -173,14 +173,14 @@ namespace SendMessageTool
         /// <summary>
         /// ボタンのキャプションを設定する
         /// </summary>
-        /// <param name="settingSengMsgButton">メッセージボタン設定情報</param>
+        /// <param name="settingSendMsgButton">メッセージボタン設定情報</param>
         /// <returns>正常終了:true、異常終了:false</returns>
-        public bool InitButtonCaption(List<SendMsgSettingData> settingSengMsgButton)
+        public bool InitButtonCaption(List<SendMsgSettingData> settingSendMsgButton)
         {
             bool bRet = false;
             try
             {
-                foreach (var ctrlSettingInfo in settingSengMsgButton)
+                foreach (var ctrlSettingInfo in settingSendMsgButton)
                 {
                     int nCtrlNo = ctrlSettingInfo.nIndex;
                     // nIndex is used as a position in the list, which follows child order, not as

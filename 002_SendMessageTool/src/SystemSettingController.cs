@@ -272,7 +272,7 @@ namespace SendMessageTool
                 _strUserName = string.Empty;
                 _strUserPassword = string.Empty;
                 infoCtrlButtonAreaSize = new CtrlButtonAreaSize();
-                listSengMsgButton = new List<SendMsgSettingData>();
+                listSendMsgButton = new List<SendMsgSettingData>();
                 listEvent = new List<CtrlEventData>();
                 listScheduleEvent = new List<ScheduleEventList>();
             }
@@ -301,18 +301,18 @@ namespace SendMessageTool
 				_strUserPassword = dataDeserialized.strUserPassword;
 				infoCtrlButtonAreaSize = new CtrlButtonAreaSize(dataDeserialized.infoCtrlButtonAreaSize);
 				//
-				listSengMsgButton = new List<SendMsgSettingData>();
-				for(int index = 0; index < dataDeserialized.listSengMsgButton.Count; index++)
+				listSendMsgButton = new List<SendMsgSettingData>();
+				for(int index = 0; index < dataDeserialized.listSendMsgButton.Count; index++)
 				{
-					if(dataDeserialized.listSengMsgButton.Count > index)
+					if(dataDeserialized.listSendMsgButton.Count > index)
 					{
 						// The element objects are shared with the deserialized instance, not
 						// cloned.
-						listSengMsgButton.Add(dataDeserialized.listSengMsgButton[index]);
+						listSendMsgButton.Add(dataDeserialized.listSendMsgButton[index]);
 					}
 					else
 					{
-						listSengMsgButton.Add(new SendMsgSettingData(index));
+						listSendMsgButton.Add(new SendMsgSettingData(index));
 					}
 				}
 				//
@@ -505,7 +505,7 @@ namespace SendMessageTool
         /// <summary>Button Information</summary>
         [System.Xml.Serialization.XmlArray("CtrlButtonList")]
         [System.Xml.Serialization.XmlArrayItem("CtrlButtonData")]
-        public List<SendMsgSettingData> listSengMsgButton { get; set; }
+        public List<SendMsgSettingData> listSendMsgButton { get; set; }
         /// <summary>Control List</summary>
         [System.Xml.Serialization.XmlArray("EventList")]
         [System.Xml.Serialization.XmlArrayItem("CtrlEvent")]
@@ -529,7 +529,7 @@ namespace SendMessageTool
 			strTargetIpAddr = br.ReadString();
 			strTargetPortNo = br.ReadString();
 			infoCtrlButtonAreaSize.Read(ms);
-			foreach(var sendMsg in listSengMsgButton)
+			foreach(var sendMsg in listSendMsgButton)
 			{
 				sendMsg.Read(ms);
 			}
@@ -554,7 +554,7 @@ namespace SendMessageTool
 			bw.Write(strTargetIpAddr);
 			bw.Write(strTargetPortNo);
 			infoCtrlButtonAreaSize.Write(ms);
-			foreach (var sendMsg in listSengMsgButton)
+			foreach (var sendMsg in listSendMsgButton)
 			{
 				sendMsg.Write(ms);
 			}

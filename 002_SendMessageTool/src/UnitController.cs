@@ -30,16 +30,16 @@ namespace SendMessageTool
         /// True while the status is 0. That is the value UnitStatus starts with, and the one that
         /// turns reactions off in ProcessChangeStatus.
         /// </summary>
-        public bool IsCloseing
+        public bool IsClosing
         {
             get
             {
-                bool isCloseing = false;
+                bool isClosing = false;
                 if (_status.GetUnitStatus() == UnitRemoteBase.c_PortStatus_Close)
                 {
-                    isCloseing = true;
+                    isClosing = true;
                 }
-                return isCloseing;
+                return isClosing;
             }
         }
         /// <summary>
@@ -84,12 +84,12 @@ namespace SendMessageTool
         /// </summary>
         public IEventController Initialize(MainWindow mainWindow)
         {
-            IEventController controllEvent = null;
+            IEventController controlEvent = null;
             try
             {
                 _controllerEvent = new EventController();
                 _controllerEvent.Initialize(this);
-                controllEvent = _controllerEvent;
+                controlEvent = _controllerEvent;
 
                 _status = new UnitStatus();
                 _status.BindWindows(mainWindow);
@@ -100,9 +100,9 @@ namespace SendMessageTool
             }
             catch (Exception)
             {
-                controllEvent = null;
+                controlEvent = null;
             }
-            return controllEvent;
+            return controlEvent;
         }
 
         #endregion // Initialize
@@ -282,7 +282,7 @@ namespace SendMessageTool
             {
                 return false;
             }
-            List<string> listSendMessage = GetSendMessage(_systemSettingData.listSengMsgButton, index);
+            List<string> listSendMessage = GetSendMessage(_systemSettingData.listSendMsgButton, index);
             return SendMessage(listSendMessage);
         }
         /// <summary>
@@ -426,16 +426,16 @@ namespace SendMessageTool
         /// </summary>
         public int GetUnitStatus(int idClient, int status)
         {
-            int proccessedStatus = -1;
+            int processedStatus = -1;
             if (!_status.IsServerPort)
             {
-                proccessedStatus = GetClientUnitStatus(idClient, status);
+                processedStatus = GetClientUnitStatus(idClient, status);
             }
             else
             {
-                proccessedStatus = GetServerUnitStatus(idClient, status);
+                processedStatus = GetServerUnitStatus(idClient, status);
             }
-            return proccessedStatus;
+            return processedStatus;
         }
 
         /// <summary>
@@ -536,15 +536,15 @@ namespace SendMessageTool
 
         /// <summary>
         /// Returns the settings list itself. On duplicate indexes the first match wins. Returns
-        /// null when nothing matches or when listBntSetting is null, because foreach throws into
+        /// null when nothing matches or when listBtnSetting is null, because foreach throws into
         /// the catch.
         /// </summary>
-        protected List<string> GetSendMessage(List<SendMsgSettingData> listBntSetting, int nIndex)
+        protected List<string> GetSendMessage(List<SendMsgSettingData> listBtnSetting, int nIndex)
         {
             List<string> listSend = null;
             try
             {
-                foreach (var item in listBntSetting)
+                foreach (var item in listBtnSetting)
                 {
                     if (item.nIndex == nIndex)
                     {

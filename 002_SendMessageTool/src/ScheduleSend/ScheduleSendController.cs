@@ -89,10 +89,10 @@ namespace SendMessageTool.ScheduleSend
                 // least one entry.
                 _status.Title = listScheduleEvent[_currentPattern].Title;
 
-                // Made before SetSetpWait and SetTimerStatus, because stopping calls ResetTimer,
+                // Made before SetStepWait and SetTimerStatus, because stopping calls ResetTimer,
                 // which does nothing while the timer is null.
                 InitTimer();
-                SetSetpWait(DEFAULT_STEP);
+                SetStepWait(DEFAULT_STEP);
                 SetTimerStatus(ScheduleSendStatus.ScheduleStatus.SS_STOP);
             }
 
@@ -122,7 +122,7 @@ namespace SendMessageTool.ScheduleSend
         public void OnResetClicked()
         {
             ResetTimer();
-            SetSetpWait(DEFAULT_STEP);
+            SetStepWait(DEFAULT_STEP);
             SetTimerStatus(ScheduleSendStatus.ScheduleStatus.SS_STOP);
         }
 
@@ -170,7 +170,7 @@ namespace SendMessageTool.ScheduleSend
                     // 执行后输出
                     _status.Title = _listScheduleEvent[_currentPattern].Title;
 
-                    SetSetpWait(DEFAULT_STEP);
+                    SetStepWait(DEFAULT_STEP);
                 }
             }
         }
@@ -199,7 +199,7 @@ namespace SendMessageTool.ScheduleSend
                     // 执行后输出
                     _status.Title = _listScheduleEvent[_currentPattern].Title;
 
-                    SetSetpWait(DEFAULT_STEP);
+                    SetStepWait(DEFAULT_STEP);
                 }
             }
         }
@@ -254,7 +254,7 @@ namespace SendMessageTool.ScheduleSend
         /// </summary>
         /// <param name="step">(输入)当前的执行步骤</param>
         /// <returns>等待时间，-1为失败</returns>
-        private int SetSetpWait(int step)
+        private int SetStepWait(int step)
         {
             int result = -1;
             if (null == _listScheduleEvent) { return result; }
@@ -328,12 +328,12 @@ namespace SendMessageTool.ScheduleSend
             if (true == result)
             {
                 // 设置Wait
-                SetSetpWait(step);
+                SetStepWait(step);
             }
             else
             {
                 // 设置基础状态
-                SetSetpWait(DEFAULT_STEP);
+                SetStepWait(DEFAULT_STEP);
                 SetTimerStatus(ScheduleSendStatus.ScheduleStatus.SS_STOP);
             }
 
@@ -373,12 +373,12 @@ namespace SendMessageTool.ScheduleSend
             if (true == result)
             {
                 // 设置Wait
-                SetSetpWait(step);
+                SetStepWait(step);
             }
             else
             {
                 // 设置基础状态
-                SetSetpWait(DEFAULT_STEP);
+                SetStepWait(DEFAULT_STEP);
                 SetTimerStatus(ScheduleSendStatus.ScheduleStatus.SS_STOP);
             }
 
@@ -488,7 +488,7 @@ namespace SendMessageTool.ScheduleSend
         /// The wait argument is not used; the tick is always TIMER_SPAN and the count lives in
         /// _status.Wait.
         /// </summary>
-        private bool SetTimer(int wiat)
+        private bool SetTimer(int wait)
         {
             bool result = false;
             if (null == _timerEvent) { return result; }
