@@ -9,9 +9,9 @@ namespace MELDARIA.DRABETRO.PortController
     {
         bool AttachProcessSendAnswer(Action<IPortProtocol, byte[]> dlgProcessSendAnswer);
         bool AttachProcessReceiveMessage(Action<IPortProtocol, byte[]> dlgReceiveMessage);
-        bool AttachProcessChangeStatus(Action<IPortProtocol, int> dlgProcessProcessChangeStatus);
+        bool AttachProcessChangeStatus(Action<IPortProtocol, int> dlgProcessChangeStatus);
 
-        bool SetSendMessage(byte[] tRecvData);
+        bool SetSendMessage(byte[] tMessage);
         bool OnReceive(byte[] tRcvData);
         bool OnPortStatusChange(int nStatus);
         /// <summary>
